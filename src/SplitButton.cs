@@ -186,7 +186,7 @@ namespace Galbemex.UI.WPF
                         // Data items from ItemsSource are not buttons, so the container for index
                         // 0 is generated. The result is either a new Button from
                         // GetContainerForItemOverride or the item itself if it is a ButtonBase.
-                        var generator = ItemContainerGenerator;
+                        IItemContainerGenerator generator = ItemContainerGenerator;
                         var generatorPosition = generator.GeneratorPositionFromIndex(0);
                         // Passing true lets the generator return an already realized container at
                         // index 0. Disposing the returned object ends the generation session.

@@ -15,6 +15,7 @@ using System.Windows.Threading;
 using Galbemex.UI.WPF.Converters;
 using Galbemex.UI.WPF.Primitives;
 using Galbemex.UI.WPF.Utils;
+using RectConverter = Galbemex.UI.WPF.Converters.RectConverter;
 
 namespace Galbemex.UI.WPF.Primitives
 {
