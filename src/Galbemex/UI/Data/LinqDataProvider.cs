@@ -271,7 +271,7 @@ namespace Galbemex.UI.Data
         /// <param name="sortDescriptions">The sort order from the UI.</param>
         /// <param name="query">The queryable source to be ordered.</param>
         /// <returns>The specified query with the additional orderby clause appended to the query</returns>
-        private IQueryable Order(IQueryable query, SortDescriptionCollection sortDescriptions)
+        internal static IQueryable Order(IQueryable query, SortDescriptionCollection sortDescriptions)
         {
             // A null collection leaves the query unchanged, and so does an empty one, since the
             // loop never runs.

@@ -9,6 +9,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 
+using Galbemex.UI.Utils;
+
 
 namespace Galbemex.UI.Data
 {

@@ -9,6 +9,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
+
+using Galbemex.UI.Utils;
 using System.Windows;
 
 namespace Galbemex.UI.Data
