@@ -1,0 +1,118 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using Galbemex.UI.WPF.Scripting;
+using Xunit;
+
+namespace Galbemex.UI.WPF.Tests
+{
+  public class ExpressionFilterTests
+  {
+    public class Item
+    {
+      public int Id { get; set; }
+      public string Code { get; set; }
+      public int Year { get; set; }
+      public string Name { get; set; }
+      public decimal? Amount { get; set; }
+    }
+
+    private static readonly Item[] Items = Enumerable.Range(1, 10).Select(i => new Item
+    {
+      Id = i,
+      Code = ((char)('A' + i % 3)).ToString(),
+      Year = 2019 + i % 3,
+      Name = i % 2 == 0 ? "Alpha " + i : null,
+      Amount = i * 5
+    }).ToArray();
+
+    public ExpressionFilterTests()
+    {
+      Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+    }
+
+    private static int[] Matching(Delegate predicate)
+    {
+      var matches = (Func<object, bool>)predicate;
+      return Items.Where(i => matches(i)).Select(i => i.Id).ToArray();
+    }
+
+    [Fact]
+    public void PastedListMatchesValuesAndIntervalsOfTheKey()
+    {
+      var filter = new SimpleExpressionFilter(typeof(Item));
+      filter.SetKeyProperties(new[] { "Id" });
+
+      Assert.Equal(new[] { 1, 3, 4, 5, 9 }, Matching(filter.BuildMatch("1, 3-5\n9")));
+      Assert.Equal(new[] { 8, 9, 10 }, Matching(filter.BuildMatch("8-*")));
+    }
+
+    [Fact]
+    public void PastedTuplesMatchCompositeKeys()
+    {
+      var filter = new SimpleExpressionFilter(typeof(Item));
+      filter.SetKeyProperties(new[] { "Code", "Year" });
+
+      // Code and Year follow i % 3: (B, 2020) is 1, 4, 7, 10 and (A, 2019) is 3, 6, 9.
+      Assert.Equal(new[] { 1, 3, 4, 6, 7, 9, 10 }, Matching(filter.BuildMatch("(B, 2020), (\"A\", 2019)")));
+      Assert.Empty(Matching(filter.BuildMatch("(B)")));
+    }
+
+    [Fact]
+    public void EmptyListMatchesAllAndMalformedListGivesNull()
+    {
+      var filter = new SimpleExpressionFilter(typeof(Item));
+      filter.SetKeyProperties(new[] { "Id" });
+
+      Assert.Equal(10, Matching(filter.BuildMatch("")).Length);
+      Assert.Null(filter.BuildMatch("(1, 2"));
+      Assert.Null(filter.BuildMatch("1)"));
+    }
+
+    [Fact]
+    public void FilterRowCriteriaAreCombined()
+    {
+      var filter = new ExpressionFilter(typeof(Item));
+      filter.UpdateCriterion("Name", "alpha*");
+      filter.UpdateCriterion("Amount", ">20");
+      Assert.True(filter.CanFilter);
+      Assert.Equal(new[] { 6, 8, 10 }, Matching(filter.Build()));
+
+      filter.UpdateCriterion("Name", string.Empty);
+      filter.UpdateCriterion("Amount", "10::20, =50");
+      Assert.Equal(new[] { 2, 3, 4, 10 }, Matching(filter.Build()));
+
+      var lambda = (Func<Item, bool>)filter.BuildLambda(new string[0]).Compile();
+      Assert.True(lambda(Items[0]));
+    }
+
+    [Fact]
+    public void PlainValuesFollowTheTextFilterType()
+    {
+      var filter = new ExpressionFilter(typeof(Item));
+      filter.UpdateCriterion("Name", "a 1");
+      Assert.Equal(new[] { 10 }, Matching(filter.Build()));
+
+      filter.UpdateCriterion("Name", "\"Alpha 2\",\"Alpha 4\"", StringValuesFilterType.Equals);
+      Assert.Equal(new[] { 2, 4 }, Matching(filter.Build()));
+
+      filter.UpdateCriterion("Name", string.Empty);
+      filter.UpdateCriterion("Id", "*1*");
+      Assert.Equal(new[] { 1, 10 }, Matching(filter.Build()));
+
+      // A text that is not a number matches nothing in a number column.
+      filter.UpdateCriterion("Id", "abc");
+      Assert.Empty(Matching(filter.Build()));
+    }
+
+    [Fact]
+    public void ValueListsSearchSeveralProperties()
+    {
+      var filter = new SimpleExpressionFilter(typeof(Item));
+      var condition = (Func<object, bool>)filter.BuildFilterCondition("B, alpha 8",
+        new[] { "Code", "Name" }, new[] { StringValuesFilterType.Equals, StringValuesFilterType.Contains });
+      Assert.Equal(new[] { 1, 4, 7, 8, 10 }, Matching(condition));
+    }
+  }
+}
