@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
-using Galbemex.UI.WPF.Common;
 using Galbemex.UI.WPF.Scripting;
 using System.Xml.Linq;
 using Galbemex.UI.WPF.Properties;
@@ -171,7 +170,7 @@ namespace Galbemex.UI.WPF
 		/// </summary>
 		public static readonly DependencyProperty KeyIndexProperty = DependencyProperty.RegisterAttached("KeyIndex",typeof(int),typeof(DataGridColumnExtensions),new UIPropertyMetadata(-1));
 
-		public static int GetKeyIndex(DependencyObject obj)
+		public static int GetKeyIndex(this DependencyObject obj)
 		{
 			return ((int)(obj.GetValue(KeyIndexProperty)));
 		}
@@ -183,7 +182,7 @@ namespace Galbemex.UI.WPF
 
 		public static readonly DependencyProperty ValuesFilterTypeProperty = DependencyProperty.RegisterAttached("ValuesFilterType",typeof(StringValuesFilterType),typeof(DataGridColumnExtensions),new UIPropertyMetadata(StringValuesFilterType.Contains));
 
-		public static StringValuesFilterType GetValuesFilterType(DependencyObject obj)
+		public static StringValuesFilterType GetValuesFilterType(this DependencyObject obj)
 		{
 			return ((StringValuesFilterType)(obj.GetValue(ValuesFilterTypeProperty)));
 		}
@@ -200,7 +199,7 @@ namespace Galbemex.UI.WPF
 			return (obj.GetValue(DataContextProperty));
 		}
 
-		public static void SetDataContext(DependencyObject obj,object value)
+		public static void SetDataContext(this DependencyObject obj,object value)
 		{
 			obj.SetValue(DataContextProperty,value);
 		}
@@ -219,12 +218,12 @@ namespace Galbemex.UI.WPF
 
 		public static readonly DependencyProperty IsExcludedProperty = DependencyProperty.RegisterAttached("IsExcluded",typeof(bool),typeof(DataGridColumnExtensions));
 
-		public static bool GetIsExcluded(DependencyObject obj)
+		public static bool GetIsExcluded(this DependencyObject obj)
 		{
 			return ((bool)(obj.GetValue(IsExcludedProperty)));
 		}
 
-		public static void SetIsExcluded(DependencyObject obj,bool value)
+		public static void SetIsExcluded(this DependencyObject obj,bool value)
 		{
 			obj.SetValue(IsExcludedProperty,value);
 		}
@@ -236,7 +235,7 @@ namespace Galbemex.UI.WPF
 			return ((double)(obj.GetValue(LayoutWidthProperty)));
 		}
 
-		public static void SetLayoutWidth(DependencyObject obj,double value)
+		public static void SetLayoutWidth(this DependencyObject obj,double value)
 		{
 			obj.SetValue(LayoutWidthProperty,value);
 		}
@@ -279,24 +278,24 @@ namespace Galbemex.UI.WPF
 
 		public static readonly DependencyProperty ExtendedLayoutInfoProperty = DependencyProperty.RegisterAttached("ExtendedLayoutInfo",typeof(XElement),typeof(DataGridColumnExtensions));
 
-		public static XElement GetExtendedLayoutInfo(DependencyObject obj)
+		public static XElement GetExtendedLayoutInfo(this DependencyObject obj)
 		{
 			return ((XElement)(obj.GetValue(ExtendedLayoutInfoProperty)));
 		}
 
-		public static void SetExtendedLayoutInfo(DependencyObject obj,XElement value)
+		public static void SetExtendedLayoutInfo(this DependencyObject obj,XElement value)
 		{
 			obj.SetValue(ExtendedLayoutInfoProperty,value);
 		}
 
 		public static readonly DependencyProperty IsGroupedByProperty = DependencyProperty.RegisterAttached("IsGroupedBy",typeof(bool),typeof(DataGridColumnExtensions),new PropertyMetadata(false));
 
-		public static bool GetIsGroupedBy(DependencyObject element)
+		public static bool GetIsGroupedBy(this DependencyObject element)
 		{
 			return ((bool)(element.GetValue(IsGroupedByProperty)));
 		}
 
-		public static void SetIsGroupedBy(DependencyObject element,bool value)
+		public static void SetIsGroupedBy(this DependencyObject element,bool value)
 		{
 			element.SetValue(IsGroupedByProperty,value);
 		}
@@ -315,7 +314,7 @@ namespace Galbemex.UI.WPF
 
 		public static readonly DependencyProperty GroupStatisticsProperty = DependencyProperty.RegisterAttached("GroupStatistics",typeof(GroupStatisticOption),typeof(DataGridColumnExtensions));
 
-		public static GroupStatisticOption GetGroupStatistics(DependencyObject obj)
+		public static GroupStatisticOption GetGroupStatistics(this DependencyObject obj)
 		{
 			return ((GroupStatisticOption)(obj.GetValue(GroupStatisticsProperty)));
 		}

@@ -158,7 +158,7 @@ namespace Galbemex.UI.WPF
         /// 1, forward: Columns[0] is checked first; if it is read-only, displayIndex 2 gives
         /// Columns[1].
         /// </summary>
-        public static DataGridColumn GetColumnFromDisplayIndex(this DataGrid dataGrid, List<int> displayIndexMap, int displayIndex, bool searchBackward)
+        public static DataGridColumn GetColumnFromDisplayIndex(this DataGrid dataGrid, List<int> displayIndexMap, int displayIndex, bool searchBackward = false)
         {
             DataGridColumn column = null;
             int columnCount = dataGrid.Columns.Count;
@@ -326,7 +326,7 @@ namespace Galbemex.UI.WPF
         /// case-insensitive comparison. A null or empty name, or no match, returns null. Filter
         /// saving and layout loading both use it, so they identify columns the same way.
         /// </summary>
-        public static DataGridColumn FindColumn(DataGrid dataGrid, string columnName)
+        public static DataGridColumn FindColumn(this DataGrid dataGrid, string columnName)
         {
             if (!string.IsNullOrEmpty(columnName))
             {
@@ -474,12 +474,12 @@ namespace Galbemex.UI.WPF
         /// </summary>
         public static readonly DependencyProperty ClearAllFiltersCommandProperty = DependencyProperty.RegisterAttached("ClearAllFiltersCommand", typeof(ClearAllFiltersCommand), typeof(DataGridExtensions));
 
-        public static ClearAllFiltersCommand GetClearAllFiltersCommand(DependencyObject target)
+        public static ClearAllFiltersCommand GetClearAllFiltersCommand(this DependencyObject target)
         {
             return (ClearAllFiltersCommand)target.GetValue(ClearAllFiltersCommandProperty);
         }
 
-        public static void SetClearAllFiltersCommand(DependencyObject target, ClearAllFiltersCommand value)
+        public static void SetClearAllFiltersCommand(this DependencyObject target, ClearAllFiltersCommand value)
         {
             target.SetValue(ClearAllFiltersCommandProperty, value);
         }
@@ -511,12 +511,12 @@ namespace Galbemex.UI.WPF
             target.SetValue(FilterRowHeightProperty, value);
         }
 
-        public static Visibility GetFilterRowVisibility(DependencyObject target)
+        public static Visibility GetFilterRowVisibility(this DependencyObject target)
         {
             return (Visibility)target.GetValue(FilterRowVisibilityProperty);
         }
 
-        public static void SetFilterRowVisibility(DependencyObject target, Visibility value)
+        public static void SetFilterRowVisibility(this DependencyObject target, Visibility value)
         {
             target.SetValue(FilterRowVisibilityProperty, value);
         }
@@ -694,7 +694,7 @@ namespace Galbemex.UI.WPF
             obj.SetValue(OverrideAutoColumnWidthProperty, value);
         }
 
-        public static bool GetSetMinWidthToAuto(DependencyObject target)
+        public static bool GetSetMinWidthToAuto(this DependencyObject target)
         {
             return (bool)target.GetValue(SetMinWidthToAutoProperty);
         }
@@ -738,7 +738,7 @@ namespace Galbemex.UI.WPF
         /// Queues ExtendColumns at Background priority so it runs after pending layout work and
         /// reads settled ActualWidth values.
         /// </summary>
-        public static void TryExtendColumns(DataGrid dataGrid)
+        public static void TryExtendColumns(this DataGrid dataGrid)
         {
             dataGrid.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action<DataGrid>(ExtendColumns), dataGrid);
         }
@@ -802,7 +802,7 @@ namespace Galbemex.UI.WPF
         /// total 700 give a basicWidth of 780, so a last column 100 wide becomes 180. A layout pass
         /// is then queued at Background priority.
         /// </summary>
-        public static void TryExtendLastColumn(DataGrid dataGrid)
+        public static void TryExtendLastColumn(this DataGrid dataGrid)
         {
             var columnsTotalWidth = dataGrid.Columns.Where(c => c.Visibility == Visibility.Visible).Sum(column => column.ActualWidth);
 
@@ -1102,7 +1102,7 @@ namespace Galbemex.UI.WPF
         /// access. It therefore never returns null, and every caller edits the same instance. Keys
         /// are column names, and a dictionary created here compares them case-sensitively.
         /// </summary>
-        public static Dictionary<string, IFilterCriterion> GetFilterCriteria(DependencyObject obj)
+        public static Dictionary<string, IFilterCriterion> GetFilterCriteria(this DependencyObject obj)
         {
             Dictionary<string, IFilterCriterion> filterCriteria = (Dictionary<string, IFilterCriterion>)obj.GetValue(FilterCriteriaProperty);
 
@@ -1210,12 +1210,12 @@ namespace Galbemex.UI.WPF
 
         public static readonly DependencyProperty RowStateProperty = DependencyProperty.RegisterAttached("RowState", typeof(DataGridRowState), typeof(DataGridExtensions), new UIPropertyMetadata(DataGridRowState.Normal));
 
-        public static DataGridRowState GetRowState(DependencyObject obj)
+        public static DataGridRowState GetRowState(this DependencyObject obj)
         {
             return (DataGridRowState)obj.GetValue(RowStateProperty);
         }
 
-        public static void SetRowState(DependencyObject obj, DataGridRowState value)
+        public static void SetRowState(this DependencyObject obj, DataGridRowState value)
         {
             obj.SetValue(RowStateProperty, value);
         }
@@ -1227,7 +1227,7 @@ namespace Galbemex.UI.WPF
           DependencyProperty.RegisterAttached("IsStrikedProperty", typeof(string), typeof(DataGridExtensions),
             new PropertyMetadata("IsStriked"));
 
-        public static string GetIsStrikedProperty(DependencyObject obj)
+        public static string GetIsStrikedProperty(this DependencyObject obj)
         {
             return (string)obj.GetValue(IsStrikedPropertyProperty);
         }

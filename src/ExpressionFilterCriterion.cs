@@ -4,8 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Windows.Controls;
-using Galbemex.UI.WPF.DataGrid;
-using Galbemex.UI.WPF.DataGrid.Filters;
 using Galbemex.UI.WPF.Extensions;
 using Galbemex.UI.WPF.Scripting;
 

@@ -20,7 +20,7 @@ using System.Windows;
 
 namespace Galbemex.UI.Data
 {
-    public abstract class VirtualizedCollectionViewGroup : CollectionViewGroup, IEnumerable
+    public abstract class VirtualizedCollectionViewGroup : NewCollectionViewGroupInternal, IEnumerable
     {
         private VirtualizedCollectionViewGroup _parent;
         /// <summary>
@@ -154,7 +154,7 @@ namespace Galbemex.UI.Data
             }
         }
 
-        public bool IsExpanded
+        public override bool IsExpanded
         {
             get { return _isExpanded; }
             set
