@@ -1549,7 +1549,7 @@ namespace Galbemex.UI.WPF
             return (GroupsStatus)obj.GetValue(IsGroupExpandedProperty);
         }
 
-        public static void SetIsGroupExpanded(DependencyObject obj, bool? value)
+        public static void SetIsGroupExpanded(DependencyObject obj, GroupsStatus value)
         {
             obj.SetValue(IsGroupExpandedProperty, value);
         }

@@ -114,5 +114,13 @@ namespace Galbemex.UI.WPF.Tests
         new[] { "Code", "Name" }, new[] { StringValuesFilterType.Equals, StringValuesFilterType.Contains });
       Assert.Equal(new[] { 1, 4, 7, 8, 10 }, Matching(condition));
     }
+
+    [Fact]
+    public void DefaultSortOrdersByEachKeyInTurn()
+    {
+      var sorted = Items.Cast<object>().ToList();
+      sorted.Sort(ExpressionComparer.Generate(typeof(Item), "Code, Id desc"));
+      Assert.Equal(new[] { 9, 6, 3, 10, 7, 4, 1, 8, 5, 2 }, sorted.Cast<Item>().Select(i => i.Id));
+    }
   }
 }
