@@ -190,6 +190,18 @@ namespace Galbemex.UI.WPF.Scripting
         throw new ArgumentException(string.Format("'{0}' has no property '{1}'.", _itemType.Name, propertyName), nameof(propertyName));
       }
 
+      // Dates are compared by day, as the grid shows them and as date filters are written.
+      if (property.Type == typeof(DateTime))
+      {
+        property = Expression.Property(property, "Date");
+      }
+      else if (property.Type == typeof(DateTime?))
+      {
+        property = Expression.Condition(Expression.Property(property, "HasValue"),
+          Expression.Convert(Expression.Property(Expression.Property(property, "Value"), "Date"), typeof(DateTime?)),
+          Expression.Constant(null, typeof(DateTime?)));
+      }
+
       var parser = new ExpressionParser(new[] { _instance }, expression, new object[] { _externals }, property.Type);
       parser.UnknownIdentifierAsLiteral = true;
       parser.SetImplicitExpression(property);
@@ -226,6 +238,18 @@ namespace Galbemex.UI.WPF.Scripting
       {
         var interval = (Interval)constant.Value;
         return Expression.AndAlso(ExpressionParser.GenerateGreaterThanEqual(property, interval.Begin), ExpressionParser.GenerateLessThanEqual(property, interval.End));
+      }
+
+      // The empty value ("") of a value list stands for the items that have no value.
+      if (constant != null && "".Equals(constant.Value) && (property.Type != typeof(string) || stringValuesFilterType == StringValuesFilterType.Equals))
+      {
+        if (property.Type == typeof(string))
+        {
+          return Expression.Call(typeof(string), "IsNullOrEmpty", null, property);
+        }
+        return property.Type.IsValueType && !ExpressionParser.IsNullableType(property.Type)
+          ? (Expression)Expression.Constant(false)
+          : Expression.Equal(property, Expression.Constant(null, property.Type));
       }
 
       if (property.Type == typeof(string) && stringValuesFilterType == StringValuesFilterType.Contains)

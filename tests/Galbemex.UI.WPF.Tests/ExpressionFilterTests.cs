@@ -96,6 +96,9 @@ namespace Galbemex.UI.WPF.Tests
 
       filter.UpdateCriterion("Name", "\"Alpha 2\",\"Alpha 4\"", StringValuesFilterType.Equals);
       Assert.Equal(new[] { 2, 4 }, Matching(filter.Build()));
+      // The empty value of a value list picks the items without a name.
+      filter.UpdateCriterion("Name", "\"\",\"Alpha 2\"", StringValuesFilterType.Equals);
+      Assert.Equal(new[] { 1, 2, 3, 5, 7, 9 }, Matching(filter.Build()));
 
       filter.UpdateCriterion("Name", string.Empty);
       filter.UpdateCriterion("Id", "*1*");

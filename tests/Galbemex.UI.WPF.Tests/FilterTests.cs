@@ -15,15 +15,16 @@ namespace Galbemex.UI.WPF.Tests
       public string Name { get; set; }
       public int Amount { get; set; }
       public DateTime Date { get; set; }
+      public DateTime? Stamp { get; set; }
     }
 
     private static readonly DateTime Today = DateTime.Today;
 
     private static readonly Row[] Rows =
     {
-      new Row { Name = "apple", Amount = 1, Date = Today.AddMonths(-1) },
-      new Row { Name = "banana", Amount = 4, Date = Today },
-      new Row { Name = "cherry", Amount = 7, Date = Today.AddMonths(1) },
+      new Row { Name = "apple", Amount = 1, Date = Today.AddMonths(-1), Stamp = Today.AddMonths(-1).AddHours(9) },
+      new Row { Name = "banana", Amount = 4, Date = Today, Stamp = Today.AddHours(10) },
+      new Row { Name = "cherry", Amount = 7, Date = Today.AddMonths(1), Stamp = Today.AddMonths(1).AddHours(11) },
     };
 
     public FilterTests()
@@ -92,9 +93,12 @@ namespace Galbemex.UI.WPF.Tests
       var after = Predefined<SingleDateFilterExpression>(FilterType.Date, Localization.TextId.After);
       after.DateValue = Today;
       Assert.Equal(new[] { "cherry" }, Filtered("Date", after.GetFilterExpression()));
+      // Times of day count as their day.
+      Assert.Equal(new[] { "cherry" }, Filtered("Stamp", after.GetFilterExpression()));
+      Assert.Equal(new[] { "banana" }, Filtered("Stamp", Today.ToString("d")));
 
       var thisMonth = Predefined<MonthIntervalFilterExpression>(FilterType.Date, Localization.TextId.CurrentMonth);
-      Assert.Equal(new[] { "banana" }, Filtered("Date", thisMonth.GetFilterExpression()));
+      Assert.Equal(new[] { "banana" }, Filtered("Stamp", thisMonth.GetFilterExpression()));
 
       // An emptied expression filters nothing out.
       var contains = Predefined<SingleValueFilterExpression>(FilterType.Text, Localization.TextId.Contains);
