@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Windows.Media;
-using Galbemex.UI.WPF.Utils;
 
 namespace Galbemex.UI.WPF.Extensions
 {
@@ -51,11 +49,6 @@ namespace Galbemex.UI.WPF.Extensions
             }
 
             return Activator.CreateInstance(itemType);
-        }
-
-        public static T GetVisualChild<T>(this Visual parent) where T : Visual
-        {
-            return TreeHelper.GetVisualChild<T>(parent);
         }
     }
 }

@@ -1,10 +1,11 @@
 using System;
 using System.Windows;
+using System.Windows.Media;
 
 namespace Galbemex.UI.WPF.Utils
 {
     /// <summary>
-    /// TreeHelper's visual-parent searches as extension methods.
+    /// TreeHelper's visual-parent and visual-child searches as extension methods.
     /// </summary>
     public static class TreeExtensions
     {
@@ -16,6 +17,11 @@ namespace Galbemex.UI.WPF.Utils
         public static T FindVisualParent<T>(this UIElement element, Func<T, bool> predicate, Func<UIElement, bool> stopPredicate = null) where T : UIElement
         {
             return TreeHelper.FindVisualParent<T>(element, predicate, stopPredicate);
+        }
+
+        public static T GetVisualChild<T>(this Visual parent) where T : Visual
+        {
+            return TreeHelper.GetVisualChild<T>(parent);
         }
     }
 }
