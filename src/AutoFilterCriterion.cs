@@ -246,8 +246,8 @@ namespace Galbemex.UI.WPF
 
         private string GetFilterValue(string value, bool isText)
         {
-            //return quotes if property is string or if the value is null or empty
-            if (isText || string.IsNullOrEmpty(value))
+            //return quotes if property is string, if the value is null or empty, or if it holds a separator (a decimal comma)
+            if (isText || string.IsNullOrEmpty(value) || value.Contains(","))
             {
                 return "\"" + value + "\"";
             }

@@ -11,6 +11,11 @@ namespace Galbemex.UI.WPF
         private DatePicker _fromDatePicker;
         private DatePicker _toDatePicker;
 
+        static DataGridFilterDialogDate()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(DataGridFilterDialogDate), new FrameworkPropertyMetadata(typeof(DataGridFilterDialogDate)));
+        }
+
         public DataGridFilterDialogDate(FilterOperator filterOperator, string dialogTitle, string searchtext, string fromLabelText, string toLabelText) :
             base(filterOperator, dialogTitle, searchtext, fromLabelText, toLabelText)
         {

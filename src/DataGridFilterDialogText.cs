@@ -13,6 +13,11 @@ namespace Galbemex.UI.WPF
         private TextBox _toTextBox;
     
 
+        static DataGridFilterDialogText()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(DataGridFilterDialogText), new FrameworkPropertyMetadata(typeof(DataGridFilterDialogText)));
+        }
+
         public DataGridFilterDialogText(FilterOperator filterOperator, string dialogTitle, string searchtext, string fromLabelText, string toLabelText ):
           base(filterOperator, dialogTitle, searchtext, fromLabelText, toLabelText)
         {       

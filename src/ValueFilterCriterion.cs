@@ -137,7 +137,7 @@ namespace Galbemex.UI.WPF
 
         private string GetFilterValue(string value, bool isText)
         {
-            if (isText)
+            if (isText || (value != null && value.Contains(",")))
                 return "\"" + value + "\"";
 
             return value;

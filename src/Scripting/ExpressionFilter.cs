@@ -9,6 +9,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace Galbemex.UI.WPF.Scripting
 {
@@ -46,11 +48,27 @@ namespace Galbemex.UI.WPF.Scripting
     public bool CanFilter => _criteria.Count > 0;
 
     /// <summary>
-    /// Makes the values of propertyName come from another property path.
+    /// Makes the values of propertyName come from another property path, or from a call
+    /// "External.Method(it.Path)" of an external on the item's value, whose result is read as text.
     /// </summary>
     public void SetPropertyExpression(string propertyName, string propertyExpression)
     {
-      _propertyExpressions[propertyName] = ExpressionParser.GenerateProperty(_instance, propertyExpression, _findMember, true);
+      _propertyExpressions[propertyName] = ParsePropertyExpression(propertyExpression);
+    }
+
+    private Expression ParsePropertyExpression(string text)
+    {
+      Match call = Regex.Match(text, @"^\s*(\w+)\.(\w+)\((.*)\)\s*$");
+      object external;
+      if (call.Success && _externals.TryGetValue(call.Groups[1].Value, out external))
+      {
+        MethodInfo method = external.GetType().GetMethod(call.Groups[2].Value);
+        Expression value = ParsePropertyExpression(call.Groups[3].Value);
+        value = Expression.Convert(value, method.GetParameters()[0].ParameterType);
+        return ExpressionParser.PromoteToString(Expression.Call(Expression.Constant(external), method, value));
+      }
+      string path = text.Trim();
+      return ExpressionParser.GenerateProperty(_instance, path.StartsWith("it.") ? path.Substring(3) : path, _findMember, true);
     }
 
     public Expression GetPropertyExpression(string propertyName)
@@ -209,7 +227,16 @@ namespace Galbemex.UI.WPF.Scripting
       Expression result = null;
       foreach (Expression term in ParseList(parser))
       {
-        Expression condition = MakeCondition(term, property, stringValuesFilterType);
+        Expression condition;
+        try
+        {
+          condition = MakeCondition(term, property, stringValuesFilterType);
+        }
+        catch (InvalidOperationException)
+        {
+          // A term that cannot apply to the property's type matches nothing; the other terms still count.
+          condition = Expression.Constant(false);
+        }
         result = result == null ? condition : Expression.OrElse(result, condition);
       }
       return result ?? Expression.Constant(true);

@@ -439,7 +439,8 @@ namespace Galbemex.UI.WPF.Scripting
     }
 
     /// <summary>
-    /// Promotes both operands to the parameter types of the first signature they both fit.
+    /// Promotes both operands to the parameter types of the first signature they both fit without
+    /// narrowing.
     /// </summary>
     public static void CheckAndPromoteOperands(Type signatures, string operatorName, ref Expression left, ref Expression right, int errorPosition, string errorText)
     {
@@ -448,7 +449,7 @@ namespace Galbemex.UI.WPF.Scripting
         ParameterInfo[] parameters = signature.GetParameters();
         Expression promotedLeft = PromoteExpression(left, parameters[0].ParameterType, true, null);
         Expression promotedRight = PromoteExpression(right, parameters[1].ParameterType, true, null);
-        if (promotedLeft != null && promotedRight != null)
+        if (promotedLeft != null && promotedRight != null && IsWidening(left.Type, parameters[0].ParameterType) && IsWidening(right.Type, parameters[1].ParameterType))
         {
           left = promotedLeft;
           right = promotedRight;
@@ -461,7 +462,7 @@ namespace Galbemex.UI.WPF.Scripting
     /// <summary>
     /// Converts expression to type: a text constant is parsed, numbers and nullables are converted.
     /// Gives null when it cannot be done. Unless exact, an expression whose type is assignable to
-    /// type is returned as it is.
+    /// type by reference is returned as it is.
     /// </summary>
     public static Expression PromoteExpression(Expression expression, Type type, bool exact, IFormatProvider provider)
     {
@@ -490,7 +491,7 @@ namespace Galbemex.UI.WPF.Scripting
 
       if (type.IsAssignableFrom(expression.Type))
       {
-        return exact ? Expression.Convert(expression, type) : expression;
+        return exact || expression.Type.IsValueType ? Expression.Convert(expression, type) : expression;
       }
 
       Type source = GetNonNullableType(expression.Type);
@@ -559,13 +560,14 @@ namespace Galbemex.UI.WPF.Scripting
     }
 
     /// <summary>
-    /// Brings the right operand to the left one's type, or else the left to the right one's.
+    /// Brings the right operand to the left one's type, or else the left to the right one's, a
+    /// number only to a type that holds all its values.
     /// </summary>
     private static void MatchTypes(ref Expression left, ref Expression right)
     {
       if (left.Type != right.Type)
       {
-        Expression promoted = PromoteExpression(right, left.Type, true, null);
+        Expression promoted = IsWidening(right.Type, left.Type) ? PromoteExpression(right, left.Type, true, null) : null;
         if (promoted != null)
         {
           right = promoted;
@@ -598,6 +600,27 @@ namespace Galbemex.UI.WPF.Scripting
       }
       TypeCode code = Type.GetTypeCode(GetNonNullableType(type));
       return code == TypeCode.Single || code == TypeCode.Double || code == TypeCode.Decimal;
+    }
+
+    /// <summary>
+    /// False when both are numbers and a value of from may not fit into to, as decimal into int.
+    /// </summary>
+    private static bool IsWidening(Type from, Type to)
+    {
+      from = GetNonNullableType(from);
+      to = GetNonNullableType(to);
+      if (from == to || !IsNumericType(from) || !IsNumericType(to))
+      {
+        return true;
+      }
+      int source = (int)Type.GetTypeCode(from);
+      int target = (int)Type.GetTypeCode(to);
+      if (target >= (int)TypeCode.Single)
+      {
+        return source < (int)TypeCode.Single || (source == (int)TypeCode.Single && target == (int)TypeCode.Double);
+      }
+      // Integer codes run from SByte to UInt64, signed ones odd: a signed value fits no unsigned type.
+      return source < target && (source % 2 == 0 || target % 2 == 1);
     }
 
     private static bool IsNumericType(Type type)

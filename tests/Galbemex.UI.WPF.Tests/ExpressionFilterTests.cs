@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Threading;
 using Galbemex.UI.WPF.Scripting;
 using Xunit;
@@ -16,6 +17,7 @@ namespace Galbemex.UI.WPF.Tests
       public int Year { get; set; }
       public string Name { get; set; }
       public decimal? Amount { get; set; }
+      public decimal Price => Id + 0.5m;
     }
 
     private static readonly Item[] Items = Enumerable.Range(1, 10).Select(i => new Item
@@ -57,6 +59,11 @@ namespace Galbemex.UI.WPF.Tests
       // Code and Year follow i % 3: (B, 2020) is 1, 4, 7, 10 and (A, 2019) is 3, 6, 9.
       Assert.Equal(new[] { 1, 3, 4, 6, 7, 9, 10 }, Matching(filter.BuildMatch("(B, 2020), (\"A\", 2019)")));
       Assert.Empty(Matching(filter.BuildMatch("(B)")));
+
+      // Values are compared without narrowing: 4 is not the Price 4.5 of item 4.
+      var prices = new SimpleExpressionFilter(typeof(Item));
+      prices.SetKeyProperties(new[] { "Code", "Price" });
+      Assert.Equal(new[] { 1 }, Matching(prices.BuildMatch("(B, 1.5), (B, 4)")));
     }
 
     [Fact]
@@ -107,6 +114,33 @@ namespace Galbemex.UI.WPF.Tests
       // A text that is not a number matches nothing in a number column.
       filter.UpdateCriterion("Id", "abc");
       Assert.Empty(Matching(filter.Build()));
+      // ... and leaves the other terms in force.
+      filter.UpdateCriterion("Id", "3, abc");
+      Assert.Equal(new[] { 3 }, Matching(filter.Build()));
+    }
+
+    [Fact]
+    public void ChosenDecimalsWithACommaStayOneValue()
+    {
+      Thread.CurrentThread.CurrentCulture = new CultureInfo("sv-SE");
+      var filter = new ExpressionFilter(typeof(Item));
+      filter.UpdateCriterion("Amount", "\"10,0\",\"15\"", StringValuesFilterType.Equals);
+      Assert.Equal(new[] { 2, 3 }, Matching(filter.Build()));
+    }
+
+    public class ShownText
+    {
+      public object Convert(object value) => value == null ? "none" : "No. " + value;
+    }
+
+    [Fact]
+    public void ConvertedColumnFiltersByItsShownText()
+    {
+      var filter = new ExpressionFilter(typeof(Item));
+      filter.Externals["ConverterId"] = new ShownText();
+      filter.SetPropertyExpression("Id", "ConverterId.Convert(it.Id)");
+      filter.UpdateCriterion("Id", "no. 1");
+      Assert.Equal(new[] { 1, 10 }, Matching(filter.Build()));
     }
 
     [Fact]
@@ -116,6 +150,23 @@ namespace Galbemex.UI.WPF.Tests
       var condition = (Func<object, bool>)filter.BuildFilterCondition("B, alpha 8",
         new[] { "Code", "Name" }, new[] { StringValuesFilterType.Equals, StringValuesFilterType.Contains });
       Assert.Equal(new[] { 1, 4, 7, 8, 10 }, Matching(condition));
+
+      // A value that is no number is false for Amount only: 5 still finds item 1.
+      condition = (Func<object, bool>)filter.BuildFilterCondition("C, 5",
+        new[] { "Code", "Amount" }, new[] { StringValuesFilterType.Equals, StringValuesFilterType.Equals });
+      Assert.Equal(new[] { 1, 2, 5, 8 }, Matching(condition));
+    }
+
+    [Fact]
+    public void SumSelectorsReadDecimalsAsNullableDecimals()
+    {
+      // As DataGridSummationInfo builds the getter of a decimal column.
+      var it = Expression.Parameter(typeof(Item));
+      var value = ExpressionParser.PromoteExpression(Expression.Property(it, "Price"), typeof(decimal?), false, null);
+      var item = Expression.Parameter(typeof(object));
+      var getter = Expression.Lambda<Func<object, decimal?>>(
+        Expression.Block(new[] { it }, Expression.Assign(it, Expression.Convert(item, typeof(Item))), value), item).Compile();
+      Assert.Equal(60m, Items.Sum(i => getter(i)));
     }
 
     [Fact]
