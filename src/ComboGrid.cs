@@ -2529,7 +2529,7 @@ namespace Galbemex.UI.WPF
 				var columns = _columns.ToList();
 				var properties =
 					columns.Where(c => c.GetValuesFilterType() != StringValuesFilterType.None).Select(c => c.PropertyName()).ToArray();
-				var columnFilterType = columns.Select(c => c.GetValuesFilterType()).ToArray();
+				var columnFilterType = columns.Where(c => c.GetValuesFilterType() != StringValuesFilterType.None).Select(c => c.GetValuesFilterType()).ToArray();
 
 				// Literal search quotes every word and joins them with commas; for example, "red
 				// car" becomes "\"red\",\"car\"".

@@ -2,12 +2,14 @@ using System;
 using System.Collections;
 using System.Linq;
 using System.Windows.Data;
+using Galbemex.UI.WPF.Scripting;
 
 namespace Galbemex.UI.Data
 {
     /// <summary>
-    /// A list view that can filter by a search text as well as by its Filter: an item passes the
-    /// text when one of the given column getters contains it, ignoring case.
+    /// A list view that can filter by a search text as well as by the filter that is set: an item
+    /// passes the text when one of the given column getters holds a text that the text selects, as
+    /// the expression filter reads it. Filter gives the two combined, which the view's refresh reads.
     /// </summary>
     public class NewListCollectionView : ListCollectionView
     {
@@ -20,7 +22,7 @@ namespace Galbemex.UI.Data
 
         public override Predicate<object> Filter
         {
-            get { return _filter; }
+            get { return base.Filter; }
             set
             {
                 _filter = value;
@@ -33,7 +35,10 @@ namespace Galbemex.UI.Data
             _textFilter = null;
             if (!string.IsNullOrEmpty(searchText) && propertyGetters != null)
             {
-                _textFilter = item => propertyGetters.Any(g => (g(item) ?? string.Empty).IndexOf(searchText, StringComparison.CurrentCultureIgnoreCase) >= 0);
+                var condition = new SimpleExpressionFilter(typeof(ColumnText))
+                    .BuildFilterCondition(searchText, new[] { "Text" }, new[] { StringValuesFilterType.Contains });
+                var matches = (Func<object, bool>)condition;
+                _textFilter = item => propertyGetters.Any(g => matches(new ColumnText { Text = g(item) }));
             }
 
             ApplyFilters();
@@ -46,6 +51,14 @@ namespace Galbemex.UI.Data
             base.Filter = filter == null && textFilter == null
                 ? null
                 : (Predicate<object>)(item => (filter == null || filter(item)) && (textFilter == null || textFilter(item)));
+        }
+
+        /// <summary>
+        /// The text of one column of an item, as the search text is matched against it.
+        /// </summary>
+        private sealed class ColumnText
+        {
+            public string Text { get; set; }
         }
     }
 }
