@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using System.Windows.Input;
 
 namespace Galbemex.UI.WPF.Example
 {
@@ -55,7 +56,7 @@ namespace Galbemex.UI.WPF.Example
 
         public ObservableCollection<Order> Orders { get; private set; }
 
-        private void OnRefresh(object sender, RoutedEventArgs e)
+        private void OnRefresh(object sender, ExecutedRoutedEventArgs e)
         {
             OrdersGrid.Items.Refresh();
         }

@@ -67,12 +67,10 @@ namespace Galbemex.UI.WPF.Converters
     /// </summary>
     public class ScrollTransformConverter : IMultiValueConverter
     {
-        private readonly ScrollViewer _scrollViewer;
         private readonly FrameworkElement _element;
 
         public ScrollTransformConverter(ScrollViewer scrollViewer, FrameworkElement element)
         {
-            _scrollViewer = scrollViewer;
             _element = element;
         }
 

@@ -31,14 +31,14 @@ namespace Galbemex.UI.WPF.Utils
             DependencyProperty.RegisterAttached("NewSyncScroll", typeof(ScrollViewer), typeof(ScrollUtils),
                 new PropertyMetadata(null, OnNewSyncScrollChanged));
 
-        public static void SetNewSyncScroll(DependencyObject d, bool val)
+        public static void SetNewSyncScroll(DependencyObject d, ScrollViewer val)
         {
             d.SetValue(NewSyncScrollProperty, val);
         }
 
-        public static bool GetNewSyncScroll(DependencyObject d)
+        public static ScrollViewer GetNewSyncScroll(DependencyObject d)
         {
-            return (bool)d.GetValue(NewSyncScrollProperty);
+            return (ScrollViewer)d.GetValue(NewSyncScrollProperty);
         }
 
         /// <summary>

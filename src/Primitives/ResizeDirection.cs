@@ -1,0 +1,10 @@
+namespace Galbemex.UI.WPF.Primitives
+{
+    public enum ResizeDirection
+    {
+        NorthEast,
+        NorthWest,
+        SouthEast,
+        SouthWest
+    }
+}

@@ -1,0 +1,9 @@
+namespace Galbemex.UI.WPF.Utils
+{
+    public enum ErrorCollection
+    {
+        Disabled,
+        Bubble,
+        Handle
+    }
+}
