@@ -285,7 +285,7 @@ namespace Galbemex.UI.WPF
             DataGrid dataGrid = TreeHelper.FindVisualParent<DataGrid>(e.OriginalSource as UIElement, true);
             DataGridRow dataGridRow = TreeHelper.FindVisualParent<DataGridRow>(e.OriginalSource as UIElement, true);
 
-            if (dataGridRow != null)
+            if (dataGridRow != null && e.Parameter is DataGridRowState)
             {
                 DataGridRowState rowState = (DataGridRowState)e.Parameter;
 

@@ -255,8 +255,8 @@ namespace Galbemex.UI.WPF
                 ExtendedDataGrid extendedDataGrid = _dataGrid as ExtendedDataGrid;
                 if ((extendedDataGrid != null) && (_dataGrid.Items.Groups != null))
                 {
-                    if ((_dataGrid.Items.SourceCollection is IVirtualizedCollection) ||
-                         (_dataGrid.Items.SourceCollection is NewListCollectionView))
+                    // A NewListCollectionView's groups are WPF's own, so they take the default path.
+                    if (_dataGrid.Items.SourceCollection is IVirtualizedCollection)
                     {
                         foreach (var group in _dataGrid.Items.Groups)
                         {
@@ -331,8 +331,8 @@ namespace Galbemex.UI.WPF
                 ExtendedDataGrid extendedDataGrid = _dataGrid as ExtendedDataGrid;
                 if ((extendedDataGrid != null) && (_dataGrid.Items.Groups != null))
                 {
-                    if ((_dataGrid.Items.SourceCollection is IVirtualizedCollection) ||
-                         (_dataGrid.Items.SourceCollection is NewListCollectionView))
+                    // A NewListCollectionView's groups are WPF's own, so they take the default path.
+                    if (_dataGrid.Items.SourceCollection is IVirtualizedCollection)
                     {
                         foreach (var group in _dataGrid.Items.Groups)
                         {
@@ -767,7 +767,16 @@ namespace Galbemex.UI.WPF
             {
                 _isRenaming = value;
                 RaisePropertyChanged("IsRenaming");
+                RaisePropertyChanged("IsRenamingLayouts");
             }
+        }
+
+        /// <summary>
+        /// True while a layout is being named, false while a filter is.
+        /// </summary>
+        public bool IsRenamingLayouts
+        {
+            get { return _isRenamingLayouts; }
         }
 
         public string SettingsName

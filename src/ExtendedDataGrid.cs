@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using Galbemex.UI.WPF.Utils;
 
 namespace Galbemex.UI.WPF
@@ -17,6 +18,19 @@ namespace Galbemex.UI.WPF
     public class ExtendedDataGrid : DataGrid
     {
         public static readonly DependencyProperty TryPersistSortingProperty = DependencyProperty.Register("TryPersistSorting", typeof(bool), typeof(ExtendedDataGrid), new FrameworkPropertyMetadata(false));
+
+        static ExtendedDataGrid()
+        {
+            // DataGrid's coercion of ItemsSource clears the sort of the view that is left, so the
+            // sort to keep is taken before it.
+            var clearSort = ItemsSourceProperty.GetMetadata(typeof(DataGrid)).CoerceValueCallback;
+            ItemsSourceProperty.OverrideMetadata(typeof(ExtendedDataGrid), new FrameworkPropertyMetadata(null, (d, value) =>
+            {
+                var grid = (ExtendedDataGrid)d;
+                grid._persistedSort = grid.TryPersistSorting ? grid.Items.SortDescriptions.ToList() : null;
+                return clearSort == null ? value : clearSort(d, value);
+            }));
+        }
 
         public ExtendedDataGrid()
         {
@@ -68,11 +82,12 @@ namespace Galbemex.UI.WPF
 
         /// <summary>
         /// The indices in Items of the rows that hold selected cells, as runs of a start index and
-        /// a count.
+        /// a count; the new-item placeholder is left out.
         /// </summary>
         public IList<Tuple<int, int>> GetSelectedItemsRegions()
         {
-            return GetRegions(SelectedCells.Select(c => Items.IndexOf(c.Item)));
+            var items = SelectedCells.Select(c => c.Item).Where(i => i != CollectionView.NewItemPlaceholder).Distinct();
+            return GetRegions(items.Select(i => Items.IndexOf(i)));
         }
 
         private static IList<Tuple<int, int>> GetRegions(IEnumerable<int> indices)
@@ -96,7 +111,8 @@ namespace Galbemex.UI.WPF
 
         protected override void OnItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue)
         {
-            var sortDescriptions = TryPersistSorting ? Items.SortDescriptions.ToList() : new List<SortDescription>();
+            var sortDescriptions = _persistedSort ?? new List<SortDescription>();
+            _persistedSort = null;
             base.OnItemsSourceChanged(oldValue, newValue);
 
             if (sortDescriptions.Count > 0 && Items.SortDescriptions.Count == 0)
@@ -129,5 +145,6 @@ namespace Galbemex.UI.WPF
         }
 
         private GroupsStatus _areGroupsExpandedDefault;
+        private List<SortDescription> _persistedSort;
     }
 }

@@ -61,6 +61,11 @@ namespace Galbemex.UI.WPF.Example
             OrdersGrid.Items.Refresh();
         }
 
+        private void OnSettingsButtonLoaded(object sender, RoutedEventArgs e)
+        {
+            SettingsPopupCloseBehavior.SetClosesOnAction((DependencyObject)sender, true);
+        }
+
         private void OnClearFilters(object sender, RoutedEventArgs e)
         {
             DataGridExtensions.GetSettings(OrdersGrid).ClearAllFilters();

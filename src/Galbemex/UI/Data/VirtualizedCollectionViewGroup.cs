@@ -666,6 +666,7 @@ namespace Galbemex.UI.Data
 
         internal virtual IEnumerator GetEnumerator()
         {
+            EnsureProtectedVirtualItems();
             // The cast assumes a bottom-level group, whose children are a VirtualList.
             return new VirtualListEnumerator((VirtualList)_protectedVirtualItems);
         }
