@@ -17,7 +17,7 @@ namespace Galbemex.UI.WPF
     public class HotBar : Menu
     {
         /// <summary>
-        /// No change callback is registered, and HotBar itself never reads this value.
+        /// No change callback is registered; the default template shows the items' headers while it is true.
         /// </summary>
         public static readonly DependencyProperty IsExpandedProperty =
             DependencyProperty.Register(
