@@ -617,7 +617,8 @@ namespace Galbemex.UI.WPF.Scripting
       int target = (int)Type.GetTypeCode(to);
       if (target >= (int)TypeCode.Single)
       {
-        return source < (int)TypeCode.Single || (source == (int)TypeCode.Single && target == (int)TypeCode.Double);
+        // A decimal lies inside the range of a float or a double.
+        return source < (int)TypeCode.Single || source == (int)TypeCode.Decimal || (source == (int)TypeCode.Single && target == (int)TypeCode.Double);
       }
       // Integer codes run from SByte to UInt64, signed ones odd: a signed value fits no unsigned type.
       return source < target && (source % 2 == 0 || target % 2 == 1);

@@ -18,6 +18,7 @@ namespace Galbemex.UI.WPF.Tests
       public string Name { get; set; }
       public decimal? Amount { get; set; }
       public decimal Price => Id + 0.5m;
+      public double Ratio => Id * 2.5;
     }
 
     private static readonly Item[] Items = Enumerable.Range(1, 10).Select(i => new Item
@@ -64,6 +65,11 @@ namespace Galbemex.UI.WPF.Tests
       var prices = new SimpleExpressionFilter(typeof(Item));
       prices.SetKeyProperties(new[] { "Code", "Price" });
       Assert.Equal(new[] { 1 }, Matching(prices.BuildMatch("(B, 1.5), (B, 4)")));
+
+      // A fractional value fits a double column.
+      var ratios = new SimpleExpressionFilter(typeof(Item));
+      ratios.SetKeyProperties(new[] { "Id", "Ratio" });
+      Assert.Equal(new[] { 1 }, Matching(ratios.BuildMatch("(1, 2.5)")));
     }
 
     [Fact]
