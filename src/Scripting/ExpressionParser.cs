@@ -131,8 +131,7 @@ namespace Galbemex.UI.WPF.Scripting
       {
         if (term.StartsWith(op, StringComparison.Ordinal) && _implicitExpression != null)
         {
-          string text = term.Substring(op.Length).Trim();
-          Expression value = ParseLiteral(Unquote(text), text.StartsWith("\""), TargetType);
+          Expression value = ParseOperand(term.Substring(op.Length).Trim());
           switch (op)
           {
             case "<=": return GenerateLessThanEqual(_implicitExpression, value);
@@ -150,8 +149,7 @@ namespace Galbemex.UI.WPF.Scripting
       {
         string begin = term.Substring(0, range).Trim();
         string end = term.Substring(range + 2).Trim();
-        return MakeInterval(begin.Length == 0 ? null : ParseLiteral(Unquote(begin), begin.StartsWith("\""), TargetType),
-          end.Length == 0 ? null : ParseLiteral(Unquote(end), end.StartsWith("\""), TargetType));
+        return MakeInterval(begin.Length == 0 ? null : ParseOperand(begin), end.Length == 0 ? null : ParseOperand(end));
       }
 
       if (_implicitExpression != null && (term.StartsWith("*") || term.EndsWith("*")))
@@ -172,6 +170,14 @@ namespace Galbemex.UI.WPF.Scripting
       }
 
       return ParseLiteral(term, false, TargetType);
+    }
+
+    /// <summary>
+    /// The operand of an operator or a bound of a range, quoted or not; a quoted one names no external.
+    /// </summary>
+    private Expression ParseOperand(string text)
+    {
+      return ParseLiteral(Unquote(text), text.StartsWith("\""), TargetType);
     }
 
     private static Expression CallIgnoreCase(Expression text, string methodName, Expression value)
