@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
 
 namespace Galbemex.UI.WPF
@@ -290,7 +291,10 @@ namespace Galbemex.UI.WPF
         /// <inheritdoc/>
         public override void Load(string filterInfo)
         {
-            var values = filterInfo.Split(',').Select(v => v.Trim()).ToList();
+            // Saved text is ApplyFilter's list: split at the commas outside quotes.
+            var values = Regex.Split(filterInfo, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)").Select(v => v.Trim()).ToList();
+            bool isText = GetIsText();
+            int count = 0;
 
             if (values.Count > 0)
             {
@@ -301,9 +305,14 @@ namespace Galbemex.UI.WPF
 
             foreach (var value in DistinctValuesSource)
             {
-                value.IsSelected = values.Contains(value.DisplayValue);
+                value.IsSelected = values.Contains(GetFilterValue(value.DisplayValue, isText));
+                if (value.IsSelected)
+                {
+                    count++;
+                }
             }
 
+            SelectedValuesCount = count;
             ApplyFilter();
         }
 
