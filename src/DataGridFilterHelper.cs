@@ -102,6 +102,12 @@ namespace Galbemex.UI.WPF
         {
             if (!string.IsNullOrEmpty(searchText))
             {
+                // An item without a value matches no search, whatever its operator.
+                if (searchItem == null)
+                {
+                    return false;
+                }
+
                 // Check filter
                 switch (GetOperatorFromSearchText(searchText))
                 {
@@ -180,7 +186,8 @@ namespace Galbemex.UI.WPF
                         {
                             return false;
                         }
-                        if (searchItem.ToUpper().
+                        // An empty upper bound leaves the range open, as for dates and numbers.
+                        if (GetBetweenHighValue(searchText).Length > 0 && searchItem.ToUpper().
                             CompareTo(GetBetweenHighValue(searchText).ToUpper()) > 0)
                         {
                             return false;

@@ -42,6 +42,8 @@ namespace Galbemex.UI.WPF.Tests
       Assert.Equal(new[] { "cherry" }, Texts("=CHERRY"));
       Assert.Equal(new[] { "apple" }, Texts("<b"));
       Assert.Equal(new[] { "banana" }, Texts("b:c"));
+      Assert.Equal(new[] { "banana", "cherry" }, Texts("b:"));
+      Assert.False(DataGridFilterHelper.IsMatchText("A*", null));
       Assert.Equal(3, Texts("").Length);
 
       int[] Numbers(string search) => Rows.Where(r => DataGridFilterHelper.IsMatchNumber(search, r.Amount)).Select(r => r.Amount).ToArray();
