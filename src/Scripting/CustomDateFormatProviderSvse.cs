@@ -57,7 +57,7 @@ namespace Galbemex.UI.WPF.Scripting
       SetPattern.Invoke(DateKeywords.sat, @"^lör(dag)?");
       SetPattern.Invoke(DateKeywords.sun, @"^sön(dag)?");
       SetPattern.Invoke(DateKeywords.future, @"^n(ästa)?");
-      SetPattern.Invoke(DateKeywords.past, @"^sen(aste)?|förra|tidigare");
+      SetPattern.Invoke(DateKeywords.past, @"^(sen(aste)?|förra|tidigare)");
       SetPattern.Invoke(DateKeywords.add, @"^(\+|\d|eft(er)?|från)");
       SetPattern.Invoke(DateKeywords.subtract, @"^(\-|inn(an)?|sedan)");
       SetPattern.Invoke(DateKeywords.yesterday, @"^i\s?g(år)?");

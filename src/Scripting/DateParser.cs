@@ -134,7 +134,7 @@ namespace Galbemex.UI.WPF.Scripting
       SetRegexPattern(DateKeywords.sat, @"^sa(t(urday)?)?");
       SetRegexPattern(DateKeywords.sun, @"^su(n(day)?)?");
       SetRegexPattern(DateKeywords.future, @"^next");
-      SetRegexPattern(DateKeywords.past, @"^last|past|prev(ious)?");
+      SetRegexPattern(DateKeywords.past, @"^(last|past|prev(ious)?)");
       // A '+' reaches these patterns because it is not a separator. A '-' becomes subtract only as
       // the very first character (see GetTokens); anywhere else it is a date separator.
       SetRegexPattern(DateKeywords.add, @"^(\+|aft(er)?|from|hence)");

@@ -22,6 +22,7 @@ namespace Galbemex.UI.WPF.Tests
       Assert.Equal(DateTime.Today, Parse("en-US", "today"));
       Assert.Equal(DateTime.Today.AddDays(-1), Parse("en-US", "yesterday"));
       Assert.Equal(DateTime.Today.AddDays(3), Parse("en-US", "+3"));
+      Assert.Equal(DayOfWeek.Monday, Parse("en-US", "mon past")?.DayOfWeek);
       Assert.Null(Parse("en-US", "qqq"));
     }
 
