@@ -1,7 +1,7 @@
 /*
  * Rewrites LINQ expression trees so string searches and cast comparisons take forms a query
  * provider can translate. VisitBinary turns any binary node whose left side calls IndexOf into a
- * Contains call. Otherwise it unwraps casts that are compared with integer constants, and turns
+ * Contains call, negated when the node tests that the text is absent. Otherwise it unwraps casts that are compared with integer constants, and turns
  * equality without method calls into object.Equals. VisitMethodCall rebuilds StartsWith and
  * EndsWith as their single-string overloads. Each rebuilt call keeps only its first argument, and
  * the nodes built by these replacements are returned without visiting their children.
@@ -21,11 +21,14 @@ namespace Galbemex.UI.WPF.Scripting
     /// </summary>
     protected override Expression VisitBinary(BinaryExpression node)
     {
-      // For example, Name.IndexOf("ab") >= 0 becomes Name.Contains("ab"). The operator and the
-      // right operand are dropped, whatever they were.
+      // For example, Name.IndexOf("ab") >= 0 becomes Name.Contains("ab"), and a test that the
+      // text is absent (IndexOf < 0 or == -1) becomes !Name.Contains("ab").
       if (IsCallToMethod(node.Left, "IndexOf"))
       {
-        return TransformToSupportedMethod(node.Left as MethodCallExpression, "Contains");
+        Expression contains = TransformToSupportedMethod(node.Left as MethodCallExpression, "Contains");
+        var position = node.Right as ConstantExpression;
+        bool absent = position != null && (node.NodeType == ExpressionType.LessThan && 0.Equals(position.Value) || node.NodeType == ExpressionType.Equal && (-1).Equals(position.Value));
+        return absent ? Expression.Not(contains) : contains;
       }
       else
       {

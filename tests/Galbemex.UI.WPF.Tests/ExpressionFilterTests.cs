@@ -176,6 +176,14 @@ namespace Galbemex.UI.WPF.Tests
     }
 
     [Fact]
+    public void SearchesAreRewrittenForQueryProviders()
+    {
+      Func<Item, bool> Rewritten(Expression<Func<Item, bool>> search) => ((Expression<Func<Item, bool>>)new LinqSearchMethodsVisitor().Visit(search)).Compile();
+      Assert.Equal(new[] { 1, 4, 7, 10 }, Items.Where(Rewritten(i => i.Code.IndexOf("B", StringComparison.Ordinal) >= 0)).Select(i => i.Id));
+      Assert.Equal(new[] { 2, 3, 5, 6, 8, 9 }, Items.Where(Rewritten(i => i.Code.IndexOf("B", StringComparison.Ordinal) < 0)).Select(i => i.Id));
+    }
+
+    [Fact]
     public void DefaultSortOrdersByEachKeyInTurn()
     {
       var sorted = Items.Cast<object>().ToList();
