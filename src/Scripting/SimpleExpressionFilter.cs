@@ -276,8 +276,8 @@ namespace Galbemex.UI.WPF.Scripting
     private Expression GenerateLessThanEqual(ConstantExpression expression)
     {
       var operands = expression.Type == typeof(Expression[]) ? (Expression[])expression.Value : new Expression[] { expression };
-      // This uses the same count rule as GenerateEqual, but the operands go to the comparison
-      // without a promotion step.
+      // This uses the same count rule as GenerateEqual; the comparison itself brings a bound to
+      // its key's type, as 10 to a decimal? key.
       if (operands.Length == _keyProperties.Length)
       {
         var resultExpression = ExpressionParser.GenerateLessThanEqual(_keyProperties[0], operands[0]);

@@ -49,6 +49,10 @@ namespace Galbemex.UI.WPF.Tests
 
       Assert.Equal(new[] { 1, 3, 4, 5, 9 }, Matching(filter.BuildMatch("1, 3-5\n9")));
       Assert.Equal(new[] { 8, 9, 10 }, Matching(filter.BuildMatch("8-*")));
+
+      // A composite key's bounds are brought to each key's type, as 10 to a decimal? key.
+      filter.SetKeyProperties(new[] { "Amount", "Id" });
+      Assert.Equal(new[] { 2, 3, 4 }, Matching(filter.BuildMatch("(10, 1)-(20, 5)")));
     }
 
     [Fact]
