@@ -362,6 +362,8 @@ namespace Galbemex.UI.WPF
         private void SetFilterCriterion(object criterion)
         {
             var previousCriterion = _filterCriterion;
+            if (previousCriterion != null)
+                previousCriterion.FilterApplied -= HandleFilterApplied;
             _filterCriterion = (criterion as IFilterCriterion);
 
             if (_filterCriterion != null && AssignedDataGrid != null)
@@ -425,9 +427,10 @@ namespace Galbemex.UI.WPF
             if (!String.IsNullOrEmpty(_columnName))
                 criteria.Remove(_columnName);
 
-            if (_filterCriterion != null && AssignedDataGrid.IsLoaded)
+            if (_filterCriterion != null)
             {
-                _filterCriterion.Clear();
+                if (AssignedDataGrid.IsLoaded)
+                    _filterCriterion.Clear();
                 _filterCriterion.FilterApplied -= HandleFilterApplied;
             }
 
