@@ -156,7 +156,11 @@ namespace Galbemex.UI.WPF
             if (!_settingsApplied)
             {
                 _settingsApplied = TryApplySettings();
-                AddCustomCommands();
+                // Added once, when the loaded grid takes its settings.
+                if (_settingsApplied)
+                {
+                    AddCustomCommands();
+                }
             }
         }
 
@@ -961,10 +965,6 @@ namespace Galbemex.UI.WPF
 
                 using (_dataGrid.Items.DeferRefresh())
                 {
-                    if (layout.SortDescriptions.Count > 0)
-                    {
-                        _dataGrid.Items.SortDescriptions.Clear();
-                    }
                     bool clearSorting = true;
                     if (_dataGrid is ExtendedDataGrid)
                     {
@@ -972,6 +972,10 @@ namespace Galbemex.UI.WPF
                     }
                     if (clearSorting)
                     {
+                        if (layout.SortDescriptions.Count > 0)
+                        {
+                            _dataGrid.Items.SortDescriptions.Clear();
+                        }
                         layout.SortDescriptions.ForEach(sd => _dataGrid.Items.SortDescriptions.Add(sd));
                     }
 
