@@ -40,6 +40,8 @@ namespace Galbemex.UI.WPF
 
                 if (stats.Column.Visibility != Visibility.Visible)
                 {
+                    // A hidden column's statistics take no room, so they don't stay at their old place.
+                    child.Arrange(new Rect());
                     continue;
                 }
 

@@ -110,15 +110,15 @@ namespace Galbemex.UI.WPF
 
         /// <summary>
         /// Resolved on every access from the nearest ContextMenu ancestor's PlacementTarget. The
-        /// result is null when the menu was opened on something other than an ExtendedDataGrid, and
-        /// RefreshSummationInfo then leaves Content unchanged.
+        /// result is null outside a context menu or when the menu was opened on something other than
+        /// an ExtendedDataGrid, and RefreshSummationInfo then leaves Content unchanged.
         /// </summary>
         protected ExtendedDataGrid OwnerGrid
         {
             get
             {
                 var contextMenu = TreeHelper.FindVisualParent<ContextMenu>(this, true);
-                return contextMenu.PlacementTarget as ExtendedDataGrid;
+                return contextMenu?.PlacementTarget as ExtendedDataGrid;
             }
         }
 
