@@ -445,12 +445,13 @@ namespace Galbemex.UI.WPF
         public static readonly DependencyProperty CurrentLayoutProperty = DependencyProperty.RegisterAttached("CurrentLayout", typeof(List<ColumnLayout>), typeof(DataGridExtensions), new FrameworkPropertyMetadata(new PropertyChangedCallback(LayoutChanged)));
 
         /// <summary>
-        /// Forwards the new layout to LoadColumnLayout, for DataGrid targets only.
+        /// Forwards the new layout to LoadColumnLayout, for DataGrid targets only; a cleared layout
+        /// leaves the columns as they are.
         /// </summary>
         public static void LayoutChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
         {
             DataGrid dataGrid = dependencyObject as DataGrid;
-            if (dataGrid == null)
+            if (dataGrid == null || dependencyPropertyChangedEventArgs.NewValue == null)
             {
                 return;
             }
@@ -871,9 +872,9 @@ namespace Galbemex.UI.WPF
         }
 
         /// <summary>
-        /// Wires the LoadingRow and UnloadingRow handler pair for the chosen order. Switching to
-        /// None removes the pair that matches the old value; any old value other than Ascending is
-        /// treated as Descending.
+        /// Wires the LoadingRow and UnloadingRow handler pair for the chosen order, after removing
+        /// the other order's pair. Switching to None removes the pair that matches the old value;
+        /// any old value other than Ascending is treated as Descending.
         /// </summary>
         private static void OnRowIndexTypeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -896,11 +897,15 @@ namespace Galbemex.UI.WPF
                 }
                 else if (newValue == RowIndexType.Ascending)
                 {
+                    dataGrid.LoadingRow -= ShowDescendingRowIndex;
+                    dataGrid.UnloadingRow -= RefreshDescendingRowIndex;
                     dataGrid.LoadingRow += ShowAscendingRowIndex;
                     dataGrid.UnloadingRow += RefreshAscendingRowIndex;
                 }
                 else
                 {
+                    dataGrid.LoadingRow -= ShowAscendingRowIndex;
+                    dataGrid.UnloadingRow -= RefreshAscendingRowIndex;
                     dataGrid.LoadingRow += ShowDescendingRowIndex;
                     dataGrid.UnloadingRow += RefreshDescendingRowIndex;
                 }
@@ -1139,9 +1144,12 @@ namespace Galbemex.UI.WPF
         /// When a non-null list is set, SelectionChanged is hooked to
         /// DataGridEventHandlers.UpdateSelectedItems; a null value changes no subscription.
         /// </summary>
+        private static readonly DataGridEventHandlers SelectedItemsEventHandlers = new DataGridEventHandlers();
+
         private static void OnSelectedItemsPropertyChanged(DependencyObject depObj, DependencyPropertyChangedEventArgs e)
         {
-            DataGridEventHandlers eventHandlers = new DataGridEventHandlers();
+            // One shared instance, so the removal below matches an earlier subscription.
+            DataGridEventHandlers eventHandlers = SelectedItemsEventHandlers;
             MultiSelector msel = depObj as MultiSelector;
 
             if (e.NewValue != null)
