@@ -85,7 +85,8 @@ namespace Galbemex.UI.Data
             // holds the same lock while it uses the source.
             lock (_syncRoot)
             {
-                VirtualizedQueryableCollectionViewGroupRoot group = stateArray[1] as VirtualizedQueryableCollectionViewGroupRoot;
+                VirtualizedQueryableCollectionViewGroup group = stateArray[1] as VirtualizedQueryableCollectionViewGroup;
+                var root = group as VirtualizedQueryableCollectionViewGroupRoot;
                 // Check again to see if it's been aborted while waiting for the sync root (this function
                 // runs on a seperate thread since it must acquire a lock)
                 if (queryInfo.ShouldAbort || !group.IsConnected)
@@ -104,7 +105,8 @@ namespace Galbemex.UI.Data
                 // refer to as the "cached" count, but is easily could be inaccurate as the Customers
                 // local collection only pull in the first 1000 customers from the databse. They would not
                 // tell you the count on the server.
-                bool filtering = !object.ReferenceEquals(group.QueryableSource, queryable);
+                // A subgroup has no source of its own, so only its filtered count is read.
+                bool filtering = root != null && !object.ReferenceEquals(root.QueryableSource, queryable);
                 // Filtering is detected by reference: if the filtered queryable is the very same
                 // object as the source, no filter was applied. Example: a source of 10,000 rows
                 // filtered down to 250 yields {250, 10000}; with no filter the result is just
@@ -118,7 +120,7 @@ namespace Galbemex.UI.Data
                     result[0] = queryable.Count();
                     if (filtering)
                     {
-                        result[1] = group.QueryableSource.Count();
+                        result[1] = root.QueryableSource.Count();
                     }
                 }
                 catch (System.Exception ex)
@@ -214,14 +216,18 @@ namespace Galbemex.UI.Data
                 {
                     IEnumerator enumerator = queryable.GetEnumerator();
 
-                    int counter = 0;
-                    // The counter advances even for null items, so each item stays at its position
-                    // relative to StartIndex.
-                    while (enumerator.MoveNext())
+                    // Disposing the enumerator releases the provider's reader, also on an error.
+                    using (enumerator as IDisposable)
                     {
-                        if (enumerator.Current != null)
-                            result[counter] = enumerator.Current;
-                        ++counter;
+                        int counter = 0;
+                        // The counter advances even for null items, so each item stays at its
+                        // position relative to StartIndex.
+                        while (enumerator.MoveNext())
+                        {
+                            if (enumerator.Current != null)
+                                result[counter] = enumerator.Current;
+                            ++counter;
+                        }
                     }
                 }
                 catch (System.Exception ex)

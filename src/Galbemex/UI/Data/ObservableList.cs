@@ -298,6 +298,12 @@ namespace Galbemex.UI.Data
                 Items.Add(item);
                 ++count;
             }
+            if (count > 0)
+            {
+                // Items.Add bypasses InsertItem, so Count and the indexer are announced here.
+                OnPropertyChanged(new PropertyChangedEventArgs("Count"));
+                OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+            }
             if( count == 1 )
                 OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, this.Items[index], index));
             else if( count > 1 )
@@ -312,6 +318,11 @@ namespace Galbemex.UI.Data
             {
                 Items.Add(item);
                 ++count;
+            }
+            if (count > 0)
+            {
+                OnPropertyChanged(new PropertyChangedEventArgs("Count"));
+                OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
             }
             if (count == 1)
                 OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, this.Items[index], index));

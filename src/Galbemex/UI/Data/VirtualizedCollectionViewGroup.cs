@@ -615,7 +615,8 @@ namespace Galbemex.UI.Data
             }
             else
             {
-                int cnt = _protectedVirtualItems.Count;
+                // A group that never loaded its subgroups holds no loaded item.
+                int cnt = _protectedVirtualItems == null ? 0 : _protectedVirtualItems.Count;
 
                 for (int i = 0; i < cnt; i++)
                 {
