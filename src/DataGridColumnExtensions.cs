@@ -112,7 +112,7 @@ namespace Galbemex.UI.WPF
 				DataGridBoundColumn boundColumn = (DataGridBoundColumn)column;
 				if (boundColumn.Binding is Binding)
 				{
-					result = ((Binding)boundColumn.Binding).Path.Path;
+					result = ((Binding)boundColumn.Binding).Path?.Path;
 				}
 			}
 
@@ -136,7 +136,7 @@ namespace Galbemex.UI.WPF
 				DataGridBoundColumn boundColumn = column as DataGridBoundColumn;
 				if ((boundColumn != null) && (boundColumn.Binding is Binding))
 				{
-					result = ((Binding)boundColumn.Binding).Path.Path;
+					result = ((Binding)boundColumn.Binding).Path?.Path;
 				}
 			}
 
