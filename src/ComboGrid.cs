@@ -244,6 +244,7 @@ namespace Galbemex.UI.WPF
 		/// </summary>
 		private void OpenOnLoad(object sender, RoutedEventArgs e)
 		{
+			Loaded -= OpenOnLoad;
 			Dispatcher.BeginInvoke(DispatcherPriority.Input, new DispatcherOperationCallback(param =>
 			{
 				CoerceValue(IsDropDownOpenProperty);
@@ -1157,7 +1158,8 @@ namespace Galbemex.UI.WPF
 		/// Builds clipboard text from the tokens that lie fully inside the selection. Each token is
 		/// written as its item's SelectedValuePath value; for example, two tokens whose items have
 		/// values 3 and 7 give "3,7". Any non-blank plain text in the selection is added after
-		/// another comma. A range token's DataContext is the interval list rather than an item.
+		/// another comma. A range token's DataContext is the interval list rather than an item, and
+		/// each item of that list is written.
 		/// </summary>
 		private void OnTokensCopying(object sender, DataObjectCopyingEventArgs e)
 		{
@@ -1166,7 +1168,8 @@ namespace Galbemex.UI.WPF
 			var idList = copyStart.Paragraph.Inlines
 				.Where(x => x.ContentStart.CompareTo(copyStart) >= 0 && !(x.ContentEnd.CompareTo(copyEnd) > 0))
 				.OfType<InlineUIContainer>()
-				.Select(c => GetText(c.DataContext, StringFormat, new[] {SelectedValuePath})).ToList();
+				.SelectMany(c => c.DataContext as List<object> ?? new List<object> { c.DataContext })
+				.Select(item => GetText(item, StringFormat, new[] {SelectedValuePath})).ToList();
 
 			var text = string.Join(",", idList);
 			if (!String.IsNullOrEmpty(_tokensContainer.Selection.Text) && !String.IsNullOrWhiteSpace(_tokensContainer.Selection.Text))
@@ -1250,7 +1253,7 @@ namespace Galbemex.UI.WPF
 				var binding = BindingOperations.GetBindingExpression(this, SelectedValueProperty);
 				if (CollectionView != null && binding != null)
 				{
-					if (binding.ParentBinding.Mode != BindingMode.OneWay || binding.ParentBinding.Mode != BindingMode.OneTime)
+					if (binding.ParentBinding.Mode != BindingMode.OneWay && binding.ParentBinding.Mode != BindingMode.OneTime)
 					{
 						// SelectedValue is re-coerced against the new items. For example, if the
 						// value was 5 and no new item has 5, coercion gives null; value1 differs
@@ -1395,7 +1398,7 @@ namespace Galbemex.UI.WPF
 		private void TryRestoreSingleSelection(object[] keyValues)
 		{
 			var list = CollectionView as IList;
-			if (list != null && _cachedSelectionIndex > -1)
+			if (list != null && _cachedSelectionIndex > -1 && _cachedSelectionIndex < list.Count)
 			{
 				if (CheckMatch(keyValues, list[_cachedSelectionIndex]))
 				{
@@ -2195,7 +2198,7 @@ namespace Galbemex.UI.WPF
 					break;
 
 				case Key.Home:
-					if (controlDown && IsDropDownOpen)
+					if (controlDown && IsDropDownOpen && _popupDataGrid.Items.Count > 0)
 					{
 						ShowItemInGrid(_popupDataGrid.Items[0], false);
 						handled = true;
@@ -2203,7 +2206,7 @@ namespace Galbemex.UI.WPF
 
 					break;
 				case Key.End:
-					if (controlDown && IsDropDownOpen)
+					if (controlDown && IsDropDownOpen && _popupDataGrid.Items.Count > 0)
 					{
 						var totalItems = _popupDataGrid.Items.Count;
 						ShowItemInGrid(_popupDataGrid.Items[totalItems - 1], false);
@@ -2598,6 +2601,11 @@ namespace Galbemex.UI.WPF
 		/// </summary>
 		protected virtual Func<object, bool> BuildMatchingFunc(string searchText)
 		{
+			// Without a filter expression (no item type yet) there are no items to match.
+			if (_filterExpression == null)
+			{
+				return null;
+			}
 			if (SelectionMode == DataGridSelectionMode.Single)
 			{
 				searchText = QuoteIfSpecialChar(searchText);
@@ -3275,7 +3283,7 @@ namespace Galbemex.UI.WPF
 				para = null;
 			}
 
-			var selectedList = new List<object>((IEnumerable<object>) selectedItems);
+			var selectedList = new List<object>(selectedItems.Cast<object>());
 			var itemList = Items.Cast<object>().ToList();
 
 			// Both lists are sorted with the same comparer, so positions in itemList show which
@@ -3425,7 +3433,7 @@ namespace Galbemex.UI.WPF
 
 			_selectionText = string.Empty;
 
-			var selectedList = new List<object>((IEnumerable<object>) selectedItems);
+			var selectedList = new List<object>(selectedItems.Cast<object>());
 			var itemList = Items.Cast<object>().ToList();
 
 			if (!string.IsNullOrEmpty(DefaultSort) && _itemType != null)
@@ -3473,13 +3481,13 @@ namespace Galbemex.UI.WPF
 				{
 					end = "*";
 				}
-				var container = start + "-" + end;
+				var container = QuoteIfSpecialChar(start) + "-" + QuoteIfSpecialChar(end);
 
 				_selectionText += container;
 			}
 			else if (interval.Count == 1)
 			{
-				_selectionText += GetText(interval[0], StringFormat, SelectedValuePath);
+				_selectionText += QuoteIfSpecialChar(GetText(interval[0], StringFormat, SelectedValuePath));
 			}
 		}
 
@@ -3516,7 +3524,7 @@ namespace Galbemex.UI.WPF
 			{
 				if (KeepStoredText)
 				{
-					KeepSearchText = true;
+					SetCurrentValue(KeepSearchTextProperty, true);
 				}
 
 				if (_filterExpression == null)
@@ -3610,7 +3618,7 @@ namespace Galbemex.UI.WPF
 				UpdatingText = false;
 				if (KeepStoredText)
 				{
-					KeepSearchText = keepSearchText;
+					SetCurrentValue(KeepSearchTextProperty, keepSearchText);
 				}
 			}
 		}
