@@ -35,13 +35,13 @@ namespace Galbemex.UI.WPF
             {
                 if (watermark != null)
                 {
-                    // Each non-null change adds another handler; all of them write the same
-                    // current value.
+                    // One handler, however often the value changes; it writes the current value.
+                    datePicker.Loaded -= new RoutedEventHandler(datePicker_Loaded);
                     datePicker.Loaded += new RoutedEventHandler(datePicker_Loaded);
                 }
                 else
                 {
-                    datePicker.Unloaded -= new RoutedEventHandler(datePicker_Loaded);
+                    datePicker.Loaded -= new RoutedEventHandler(datePicker_Loaded);
                 }
             }
         }

@@ -243,6 +243,10 @@ namespace Galbemex.UI.WPF
                 // Placed in finally so the flag is reset even if a TextChanged handler throws.
                 _isUpdatingText = false;
             }
+
+            // The text now shows the selected date, so no typed date is pending.
+            this.ParsedDate = null;
+            this._dateHasChanged = false;
         }
 
         private string DateTimeToString(DateTime date)

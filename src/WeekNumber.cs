@@ -87,12 +87,13 @@ namespace Galbemex.UI.WPF
             // it.
             if (firstDay.Year == today.Year)
             {
-                var weekNumber = GetWeekNumber(firstDay, calendarRow);
-                // Today's week is computed with the FirstFourDayWeek rule and the calendar's own
-                // first day of the week.
-                var todayWeekNumber = new System.Globalization.GregorianCalendar().
-                    GetWeekOfYear(today, System.Globalization.CalendarWeekRule.FirstFourDayWeek, Calendar.FirstDayOfWeek);
-                var isCurrentWeek = weekNumber == todayWeekNumber;
+                // The row is today's when today lies in its seven days. As in the Calendar, row 1
+                // starts in the previous month, a whole week back when the 1st is the first day
+                // of the week.
+                DateTime firstOfMonth = new DateTime(firstDay.Year, firstDay.Month, 1);
+                int daysBefore = ((int)firstOfMonth.DayOfWeek - (int)Calendar.FirstDayOfWeek + 7) % 7;
+                DateTime rowStart = firstOfMonth.AddDays((daysBefore == 0 ? -7 : -daysBefore) + 7 * (calendarRow - 1));
+                var isCurrentWeek = today >= rowStart && today < rowStart.AddDays(7);
                 SetCurrentValue(IsCurrentWeekProperty, isCurrentWeek);
             }
             else
