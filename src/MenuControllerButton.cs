@@ -1,7 +1,7 @@
 /*
  * A button meant to sit inside a SplitButton. It closes that SplitButton's drop-down before
  * running its own click. An access key opens and focuses the enclosing MenuItem's submenu instead
- * of clicking.
+ * of clicking; outside a MenuItem it clicks.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -15,6 +15,12 @@ namespace Galbemex.UI.WPF
         protected override void OnAccessKey(AccessKeyEventArgs e)
         {
             var parentOfTheSplitButton = TreeHelper.FindVisualParent<MenuItem>(this);
+            if (parentOfTheSplitButton == null)
+            {
+                // Outside a menu item, as on a toolbar, the access key clicks as on any button.
+                base.OnAccessKey(e);
+                return;
+            }
             parentOfTheSplitButton.IsSubmenuOpen = true;
             Keyboard.Focus(parentOfTheSplitButton);
         }

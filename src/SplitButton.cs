@@ -193,7 +193,13 @@ namespace Galbemex.UI.WPF
                         using (generator.StartAt(generatorPosition, GeneratorDirection.Forward, true))
                         {
                             var isNewlyRealized = false;
-                            Button generatedAuthorizedButton = generator.GenerateNext(out isNewlyRealized) as Button;
+                            ButtonBase generatedAuthorizedButton = generator.GenerateNext(out isNewlyRealized) as ButtonBase;
+                            // An empty ItemsSource generates no container, and then nothing is
+                            // copied.
+                            if (generatedAuthorizedButton == null)
+                            {
+                                return;
+                            }
                             if (isNewlyRealized)
                             {
                                 // Only a newly realized container needs preparing, which applies
@@ -212,7 +218,12 @@ namespace Galbemex.UI.WPF
                     }
                     else if (Items.Count > 0)
                     {
-                        var button = Items[0] as Button;
+                        // Only a button item has a command to copy.
+                        var button = Items[0] as ButtonBase;
+                        if (button == null)
+                        {
+                            return;
+                        }
                         _menuController.Content = button.Content;
                         _menuController.Command = button.Command;
                         _menuController.CommandParameter = button.CommandParameter;

@@ -181,9 +181,10 @@ namespace Galbemex.UI.WPF.Primitives
         }
         else
         {
-          // The layer is read before cleanup, and DoCleanup runs before removal. The stored
-          // reference is then cleared, so the next visible template creates a new adorner.
-          AdornerLayer dorned = adorner.Parent as AdornerLayer;
+          // The layer, the adorner's visual parent, is read before cleanup, and DoCleanup runs
+          // before removal. The stored reference is then cleared, so the next visible template
+          // creates a new adorner.
+          AdornerLayer dorned = System.Windows.Media.VisualTreeHelper.GetParent(adorner) as AdornerLayer;
           adorner.DoCleanup();
           dorned.Remove(adorner);
           SetInternalAdorner(adorned, null);

@@ -101,6 +101,8 @@ namespace Galbemex.UI.WPF.Primitives
                 _grip.MouseUp += _grip_MouseUp;
                 _grip.MouseMove += _grip_MouseMove;
                 _grip.MouseDoubleClick += _grip_MouseDoubleClick;
+                // A flag set before the template applied reaches the new grip now.
+                IsGripVisible_Changed(this, new DependencyPropertyChangedEventArgs());
             }
         }
 

@@ -31,6 +31,15 @@ namespace Galbemex.UI.WPF.Primitives
             bool isFrozen = (bool) e.NewValue;
             var scrollViewer = uiElement.FindVisualParent<ScrollViewer>(true);
 
+            // Set in markup, before the element is in a tree: the flag is applied once it loads.
+            var element = uiElement as FrameworkElement;
+            if (scrollViewer == null && element != null && !element.IsLoaded)
+            {
+                element.Loaded -= ApplyFreezeAlignmentOnLoad;
+                element.Loaded += ApplyFreezeAlignmentOnLoad;
+                return;
+            }
+
             if (scrollViewer != null && uiElement != null)
             {
                 Transform renderTransform = uiElement.RenderTransform;
@@ -67,6 +76,14 @@ namespace Galbemex.UI.WPF.Primitives
                 BindingOperations.SetBinding(transform, TranslateTransform.XProperty, mb);
                 uiElement.RenderTransform = transform;
             }
+        }
+
+        private static void ApplyFreezeAlignmentOnLoad(object sender, RoutedEventArgs e)
+        {
+            var element = (FrameworkElement) sender;
+            element.Loaded -= ApplyFreezeAlignmentOnLoad;
+            bool isFrozen = GetFreezeAlignment(element);
+            OnFreezeAlignmentChanged(element, new DependencyPropertyChangedEventArgs(FreezeAlignmentProperty, !isFrozen, isFrozen));
         }
     }
 }

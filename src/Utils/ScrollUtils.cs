@@ -70,8 +70,8 @@ namespace Galbemex.UI.WPF.Utils
             // d is a columnheader, or some other type of FrameworkElement.
             // Binds the X property of the TranslateTransform of d to the HorizontalOffset of the DataGrid scrollviewer host.
             var element = d as FrameworkElement;
-            // The new value is never read, so any change reruns this setup; nothing happens unless
-            // a ScrollViewer is found at or above the element.
+            // True sets up the tracking and false stops it; nothing happens unless a ScrollViewer
+            // is found at or above the element.
             var hostScrollViewer = TreeHelper.FindVisualParent<ScrollViewer>(element, true);
             if (element != null && hostScrollViewer != null)
             {
@@ -80,6 +80,8 @@ namespace Galbemex.UI.WPF.Utils
                 // replaced.
                 if (transform != null)
                     BindingOperations.ClearBinding(transform, TranslateTransform.XProperty);
+                if (!(bool)e.NewValue)
+                    return;
 
                 var transformWidthMultiBindingCoverter = new TranslateTransform();
 
