@@ -50,7 +50,7 @@ namespace Galbemex.UI.WPF
         {
             if (TicksCount == 0)
                 return 0;
-            return 360 * i / TicksCount;
+            return 360.0 * i / TicksCount;
         }
 
 

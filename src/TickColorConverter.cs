@@ -20,7 +20,8 @@ namespace Galbemex.UI.WPF
             {
                 var current = System.Convert.ToInt32(values[0]);
                 var total = System.Convert.ToInt32(values[1]);
-                currentIndex = (18 + current - total) % 12;
+                // Kept within 0..11 also when total runs ahead of current by more than 18.
+                currentIndex = ((18 + current - total) % 12 + 12) % 12;
             }
 
             if (currentIndex >= Brushes.Count)

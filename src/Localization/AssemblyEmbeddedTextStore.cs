@@ -15,7 +15,10 @@ namespace Galbemex.UI.WPF.Localization
             var resourceStream = GetEmbeddedFile(languageCode, cultureCode, domainName);
             if (resourceStream != null)
             {
-                return XDocument.Load(resourceStream);
+                using (resourceStream)
+                {
+                    return XDocument.Load(resourceStream);
+                }
             }
             return null;
         }
@@ -25,7 +28,10 @@ namespace Galbemex.UI.WPF.Localization
             var resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
             if (resourceStream != null)
             {
-                return XDocument.Load(resourceStream);
+                using (resourceStream)
+                {
+                    return XDocument.Load(resourceStream);
+                }
             }
             return null;
         }

@@ -71,6 +71,7 @@ namespace Galbemex.UI.WPF.Localization
             translations[TextId.ExpandAll] = "Expand all";
             translations[TextId.CollapseAll] = "Collapse all";
 
+            translations[TextId.None] = "None";
             translations[TextId.Count] = "Count";
             translations[TextId.Sum] = "Sum";
             translations[TextId.Max] = "Max";

@@ -2,7 +2,8 @@
  * Attached properties that gather the validation errors raised inside an element into a collection
  * of its own and keep a matching flag. Setting CollectErrors to any value but Disabled subscribes
  * the element to the routed Validation.Error event, gives it a fresh empty Errors collection and
- * clears HasError. Setting it to Disabled unsubscribes and sets the collection to null.
+ * clears HasError. Setting it to Disabled unsubscribes, sets the collection to null and clears
+ * HasError.
  * Validation.Error is raised only for bindings that have NotifyOnValidationError set. Because
  * Errors inherits, descendants read the same collection instance. RefreshErrors arranges that, on
  * an element's first visibility change, every control named in its Errors gets its adorner site
@@ -61,6 +62,7 @@ namespace Galbemex.UI.WPF.Utils
             {
                 Validation.RemoveErrorHandler(d, HandleValidationErrors);
                 SetErrors(d, null);
+                SetHasError(d, false);
             }
         }
 
@@ -178,11 +180,12 @@ namespace Galbemex.UI.WPF.Utils
                     {
                         d.Dispatcher.BeginInvoke(DispatcherPriority.Background, new System.Action(() =>
                         {
-                            // Each binding in error is taken as a BindingExpression, and its
-                            // target element is collected once even when several of its bindings
-                            // fail; each target is then set as its own adorner site.
+                            // Each binding in error, single, multi or priority, is taken as a
+                            // BindingExpressionBase, and its target element is collected once
+                            // even when several of its bindings fail; each target is then set as
+                            // its own adorner site.
                             foreach (var target in errors.Select(er => er.BindingInError)
-                                .Cast<BindingExpression>().Select(be => be.Target).OfType<FrameworkElement>().Distinct().ToList())
+                                .OfType<BindingExpressionBase>().Select(be => be.Target).OfType<FrameworkElement>().Distinct().ToList())
                             {
                                 Validation.SetValidationAdornerSite(target, target);
                             }
