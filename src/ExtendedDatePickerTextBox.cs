@@ -129,6 +129,8 @@ namespace Galbemex.UI.WPF
                         if (ctrl && this.SelectedDate != null)
                         {
                             this.Owner.SelectedDate = this.SelectedDate.Value.AddDays(1);
+                            // The stepped date replaces a typed date that was not accepted.
+                            this._dateHasChanged = false;
                         }
                     } break;
                 case Key.OemMinus:
@@ -137,6 +139,7 @@ namespace Galbemex.UI.WPF
                         if (ctrl && this.SelectedDate != null)
                         {
                             this.Owner.SelectedDate = this.SelectedDate.Value.AddDays(-1);
+                            this._dateHasChanged = false;
                         }
                     } break;
                 // With Alt held, WPF reports the key as Key.System and puts the real key in
@@ -243,10 +246,6 @@ namespace Galbemex.UI.WPF
                 // Placed in finally so the flag is reset even if a TextChanged handler throws.
                 _isUpdatingText = false;
             }
-
-            // The text now shows the selected date, so no typed date is pending.
-            this.ParsedDate = null;
-            this._dateHasChanged = false;
         }
 
         private string DateTimeToString(DateTime date)
