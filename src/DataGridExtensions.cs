@@ -1140,22 +1140,21 @@ namespace Galbemex.UI.WPF
             return depObj.GetValue(SelectedItemsProperty) as IList;
         }
 
+        // One shared instance, so the removal below matches an earlier subscription.
+        private static readonly DataGridEventHandlers SelectedItemsEventHandlers = new DataGridEventHandlers();
+
         /// <summary>
         /// When a non-null list is set, SelectionChanged is hooked to
         /// DataGridEventHandlers.UpdateSelectedItems; a null value changes no subscription.
         /// </summary>
-        private static readonly DataGridEventHandlers SelectedItemsEventHandlers = new DataGridEventHandlers();
-
         private static void OnSelectedItemsPropertyChanged(DependencyObject depObj, DependencyPropertyChangedEventArgs e)
         {
-            // One shared instance, so the removal below matches an earlier subscription.
-            DataGridEventHandlers eventHandlers = SelectedItemsEventHandlers;
             MultiSelector msel = depObj as MultiSelector;
 
             if (e.NewValue != null)
             {
-                msel.SelectionChanged -= eventHandlers.UpdateSelectedItems;
-                msel.SelectionChanged += eventHandlers.UpdateSelectedItems;
+                msel.SelectionChanged -= SelectedItemsEventHandlers.UpdateSelectedItems;
+                msel.SelectionChanged += SelectedItemsEventHandlers.UpdateSelectedItems;
             }
         }
 

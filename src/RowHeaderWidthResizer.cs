@@ -55,8 +55,6 @@ namespace Galbemex.UI.WPF
             if (newWidth > _originalHeaderWidth)
             {
                 OwnerGrid.RowHeaderWidth = newWidth;
-                // The gripper moves with the header, so the next delta counts from here.
-                _rowHeaderWidth = newWidth;
             }
             else if(OwnerGrid.RowHeaderActualWidth > _originalHeaderWidth)
             {
