@@ -55,7 +55,7 @@ namespace Galbemex.UI.WPF
 
         public FilterOperator FilterOperator { get; private set; }
 
-        protected DataGridFilterDialogBase(FilterOperator filterOperator, string dialogTitle, string searchtext, string fromLabelText, string toLabelText)
+        protected DataGridFilterDialogBase(FilterOperator filterOperator, string dialogTitle, string searchText, string fromLabelText, string toLabelText)
         {
             FilterOperator = filterOperator;
             FromLabelText = fromLabelText;
@@ -65,7 +65,7 @@ namespace Galbemex.UI.WPF
 
             Title = dialogTitle;
 
-            SetFilterText(searchtext);
+            SetFilterText(searchText);
 
             CommandBinding commandBindingCancel = new CommandBinding(CancelCommand, CancelCommandHandler);
             this.CommandBindings.Add(commandBindingCancel);
@@ -93,9 +93,9 @@ namespace Galbemex.UI.WPF
 
         #region Filtering helpers
 
-        private void SetFilterText(string searchtext)
+        private void SetFilterText(string searchText)
         {
-            if (!string.IsNullOrEmpty(searchtext))
+            if (!string.IsNullOrEmpty(searchText))
             {
                 switch (FilterOperator)
                 {
@@ -108,13 +108,13 @@ namespace Galbemex.UI.WPF
                     case FilterOperator.Before:
                     case FilterOperator.After:
                         {
-                            FromTextBoxText = DataGridFilterHelper.RemoveOperatorFromSearchText(searchtext);
+                            FromTextBoxText = DataGridFilterHelper.RemoveOperatorFromSearchText(searchText);
                             break;
                         }
                     case FilterOperator.Between:
                         {
-                            FromTextBoxText = DataGridFilterHelper.GetBetweenLowValue(DataGridFilterHelper.RemoveOperatorFromSearchText(searchtext));
-                            ToTextBoxText = DataGridFilterHelper.GetBetweenHighValue(searchtext);
+                            FromTextBoxText = DataGridFilterHelper.GetBetweenLowValue(DataGridFilterHelper.RemoveOperatorFromSearchText(searchText));
+                            ToTextBoxText = DataGridFilterHelper.GetBetweenHighValue(searchText);
                             break;
                         }
                 }

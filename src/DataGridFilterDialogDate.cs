@@ -16,8 +16,8 @@ namespace Galbemex.UI.WPF
             DefaultStyleKeyProperty.OverrideMetadata(typeof(DataGridFilterDialogDate), new FrameworkPropertyMetadata(typeof(DataGridFilterDialogDate)));
         }
 
-        public DataGridFilterDialogDate(FilterOperator filterOperator, string dialogTitle, string searchtext, string fromLabelText, string toLabelText) :
-            base(filterOperator, dialogTitle, searchtext, fromLabelText, toLabelText)
+        public DataGridFilterDialogDate(FilterOperator filterOperator, string dialogTitle, string searchText, string fromLabelText, string toLabelText) :
+            base(filterOperator, dialogTitle, searchText, fromLabelText, toLabelText)
         {
         
             Loaded += DataGridFilterDialog_Loaded;

@@ -18,8 +18,8 @@ namespace Galbemex.UI.WPF
             DefaultStyleKeyProperty.OverrideMetadata(typeof(DataGridFilterDialogText), new FrameworkPropertyMetadata(typeof(DataGridFilterDialogText)));
         }
 
-        public DataGridFilterDialogText(FilterOperator filterOperator, string dialogTitle, string searchtext, string fromLabelText, string toLabelText ):
-          base(filterOperator, dialogTitle, searchtext, fromLabelText, toLabelText)
+        public DataGridFilterDialogText(FilterOperator filterOperator, string dialogTitle, string searchText, string fromLabelText, string toLabelText ):
+          base(filterOperator, dialogTitle, searchText, fromLabelText, toLabelText)
         {       
             Loaded += DataGridFilterDialog_Loaded;
         }

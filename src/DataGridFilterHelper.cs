@@ -250,19 +250,19 @@ namespace Galbemex.UI.WPF
                             }
                         case FilterOperator.Between:
                             {
-                                DateTime hValueDate;
-                                if (DateTime.TryParse(GetBetweenLowValue(searchText), out hValueDate))
+                                DateTime lowValueDate;
+                                if (DateTime.TryParse(GetBetweenLowValue(searchText), out lowValueDate))
                                 {
-                                    if (itemDate < hValueDate)
+                                    if (itemDate < lowValueDate)
                                     {
                                         return false;
                                     }
                                 }
 
-                                DateTime lValueDate;
-                                if (DateTime.TryParse(GetBetweenHighValue(searchText), out lValueDate))
+                                DateTime highValueDate;
+                                if (DateTime.TryParse(GetBetweenHighValue(searchText), out highValueDate))
                                 {
-                                    if (itemDate > lValueDate)
+                                    if (itemDate > highValueDate)
                                     {
                                         return false;
                                     }
@@ -326,14 +326,14 @@ namespace Galbemex.UI.WPF
                         }
                         case FilterOperator.Between:
                         {
-                            decimal hValue = decimal.Parse(GetBetweenLowValue(searchText));
-                            if (itemValue < hValue)
+                            decimal lowValue = decimal.Parse(GetBetweenLowValue(searchText));
+                            if (itemValue < lowValue)
                             {
                                 return false;
                             }
 
-                            decimal lValue;
-                            if (decimal.TryParse(GetBetweenHighValue(searchText), out lValue) && itemValue > lValue)
+                            decimal highValue;
+                            if (decimal.TryParse(GetBetweenHighValue(searchText), out highValue) && itemValue > highValue)
                             {
                                 return false;
                             }

@@ -83,18 +83,18 @@ namespace Galbemex.UI.WPF
         {
             if (_expressionFilter != null)
             {
-                var sourceCollection = true;
+                var viewIsUnfiltered = true;
                 var virtualizedCollection = _collectionView.SourceCollection as IVirtualizedCollection;
                 if (virtualizedCollection != null)
                 {
-                    sourceCollection = virtualizedCollection.Filter == null;
+                    viewIsUnfiltered = virtualizedCollection.Filter == null;
                 }
                 else
                 {
-                    sourceCollection = _collectionView.Filter == null;
+                    viewIsUnfiltered = _collectionView.Filter == null;
                 }
 
-                if (sourceCollection && _filterExpressions.Count > 0)
+                if (viewIsUnfiltered && _filterExpressions.Count > 0)
                 {
                     foreach (var filterInfo in _filterExpressions)
                     {

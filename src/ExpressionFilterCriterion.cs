@@ -193,12 +193,11 @@ namespace Galbemex.UI.WPF
         {
             var itemType = DataGridFilter.DataSource.GetItemType(true);
             var getter = DynamicExpressionHelper.ParsePropertyGet(itemType, typeof(decimal), PropertyName);
-            var seriesValueFunc = (Func<object, decimal>)DynamicExpressionHelper.BuildDelegate<Func<object, decimal>>(getter);
+            var seriesValueFunc = DynamicExpressionHelper.BuildDelegate<Func<object, decimal>>(getter);
 
             return items =>
             {
-                var values = from x in items.Cast<object>() select seriesValueFunc(x);
-                return values;
+                return from x in items.Cast<object>() select seriesValueFunc(x);
             };
         }
 

@@ -140,7 +140,7 @@ namespace Galbemex.UI.WPF
         /// </summary>
         public object CustomFilterCriterion
         {
-            get { return (object)GetValue(CustomFilterCriterionProperty); }
+            get { return GetValue(CustomFilterCriterionProperty); }
             set { SetValue(CustomFilterCriterionProperty, value); }
         }
 
@@ -149,7 +149,7 @@ namespace Galbemex.UI.WPF
         /// </summary>
         private static void OnCustomFilterCriterionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            ((FilterCell)d).SetFilterCriterion((object)e.NewValue);
+            ((FilterCell)d).SetFilterCriterion(e.NewValue);
         }
 
         public static bool GetIsFilterExpressionConverted(DependencyObject obj)
@@ -368,7 +368,7 @@ namespace Galbemex.UI.WPF
 
             if (_filterCriterion != null && AssignedDataGrid != null)
             {
-                var filter = (IDataGridFilter)AssignedDataGrid.GetDataGridFilter();
+                var filter = AssignedDataGrid.GetDataGridFilter();
                 var propName = AssignedDataGridColumnHeader.Column.PropertyName();
 
                 _filterCriterion.SetDataGridFilter(filter, propName, AssignedDataGridColumnHeader.Column);

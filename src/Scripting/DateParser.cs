@@ -457,11 +457,11 @@ namespace Galbemex.UI.WPF.Scripting
       {
         return 0;
       }
-      int tmpYear = int.Parse(text);
+      int yearNumber = int.Parse(text);
 
-      if(tmpYear >= 1 && tmpYear <= 9999)
+      if(yearNumber >= 1 && yearNumber <= 9999)
       {
-        _year = CultureInfo.CurrentCulture.Calendar.ToFourDigitYear(tmpYear);
+        _year = CultureInfo.CurrentCulture.Calendar.ToFourDigitYear(yearNumber);
         return partLength;
       }
       else
@@ -482,16 +482,16 @@ namespace Galbemex.UI.WPF.Scripting
         return 0;
       }
       string day = PeekToken().Text;
-      string tmp = day.Substring(_indexInNumber, Math.Min(2, day.Length - _indexInNumber));
+      string dayText = day.Substring(_indexInNumber, Math.Min(2, day.Length - _indexInNumber));
 
-      if(tmp.Length == 0)
+      if(dayText.Length == 0)
       {
         return 0;
       }
 
-      _day = int.Parse(tmp);
+      _day = int.Parse(dayText);
 
-      return tmp.Length;
+      return dayText.Length;
     }
 
     /// <summary>
@@ -521,22 +521,22 @@ namespace Galbemex.UI.WPF.Scripting
         }
 
         string month = PeekToken().Text;
-        string mString = month.Substring(_indexInNumber, Math.Min(2, month.Length - _indexInNumber));
+        string monthText = month.Substring(_indexInNumber, Math.Min(2, month.Length - _indexInNumber));
 
-        if(mString.Length == 0)
+        if(monthText.Length == 0)
         {
           return 0;
         }
 
-        int mNumber = int.Parse(mString);
+        int monthNumber = int.Parse(monthText);
 
         // With a single M, a value above 12 keeps only its first digit and consumes one digit, so
         // "13" gives January; with "MM" it fails.
-        if(mNumber > 12)
+        if(monthNumber > 12)
         {
           if(partLength == 1)
           {
-            _month = mNumber / 10;
+            _month = monthNumber / 10;
             return 1;
           }
           else
@@ -545,8 +545,8 @@ namespace Galbemex.UI.WPF.Scripting
           }
         }
 
-        _month = mNumber;
-        return mString.Length;
+        _month = monthNumber;
+        return monthText.Length;
       }
     }
 
@@ -623,13 +623,13 @@ namespace Galbemex.UI.WPF.Scripting
     private DateTime GetRelativeDate(int offset)
     {
       DateKeywords unit = KeywordType();
-      int weeksOffset = offset;
+      int daysOffset = offset;
 
       if(unit == DateKeywords.week)
       {
         // Lands on the Monday of the target week. On a Wednesday (DayOfWeek 3), "next week" gives
         // 7 - 3 + 1 = 5 days and a bare "week" gives -2.
-        weeksOffset = 7 * offset - (int)DateTime.Today.DayOfWeek + 1;
+        daysOffset = 7 * offset - (int)DateTime.Today.DayOfWeek + 1;
       }
 
       // dayType is the weekday's DayOfWeek value, or -1 for any other unit.
@@ -637,20 +637,20 @@ namespace Galbemex.UI.WPF.Scripting
 
       if(dayType > -1)
       {
-        int currentDaytype = (int)DateTime.Today.DayOfWeek;
-        int isoDaytype = dayType - currentDaytype;
+        int currentDayType = (int)DateTime.Today.DayOfWeek;
+        int dayDifference = dayType - currentDayType;
         // With a direction, a weekday on or before today moves forward a week and one on or after
         // today moves back, so the result is always strictly ahead or behind. On a Wednesday,
         // "next mon" is 1 - 3 + 7 = 5 days and "last fri" is 5 - 3 - 7 = -5.
-        if(isoDaytype <= 0 && offset > 0 || isoDaytype >= 0 && offset < 0)
+        if(dayDifference <= 0 && offset > 0 || dayDifference >= 0 && offset < 0)
         {
-          isoDaytype += 7 * offset;
+          dayDifference += 7 * offset;
         }
 
-        weeksOffset = isoDaytype;
+        daysOffset = dayDifference;
       }
 
-      return DateTime.Today.AddDays(weeksOffset);
+      return DateTime.Today.AddDays(daysOffset);
     }
 
     /// <summary>

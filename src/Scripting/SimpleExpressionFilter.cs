@@ -159,9 +159,9 @@ namespace Galbemex.UI.WPF.Scripting
             // them, so the list never grows past 600.
             if(_existingPredicates.Count + 1 > MaxPredicateConditionCount)
             {
-              var predicate2 = BuildExistingPredicates();
+              var combinedPredicate = BuildExistingPredicates();
               _existingPredicates.Clear();
-              _existingPredicates.Add(Expression.Constant(predicate2));
+              _existingPredicates.Add(Expression.Constant(combinedPredicate));
             }
             // The condition that overflowed the chunk starts the next one.
             resultCondition = conditions[i];
@@ -217,15 +217,15 @@ namespace Galbemex.UI.WPF.Scripting
       {
         if (constant.Type == typeof(Interval))
         {
-          Interval interva = (Interval)constant.Value;
-          ConstantExpression iBegin = interva.Begin as ConstantExpression;
-          ConstantExpression iEnd = interva.End as ConstantExpression;
+          Interval interval = (Interval)constant.Value;
+          ConstantExpression begin = interval.Begin as ConstantExpression;
+          ConstantExpression end = interval.End as ConstantExpression;
           // Both bounds must be constants, and the interval is inclusive at both ends. For a
           // composite key each component is bounded separately, so (1,5)..(3,9) requires 1<=k1<=3
           // and 5<=k2<=9, rather than an ordering of tuples.
-          if (iEnd != null && iBegin != null)
+          if (end != null && begin != null)
           {
-            return Expression.AndAlso(GenerateGreaterThanEqual(iBegin), GenerateLessThanEqual(iEnd));
+            return Expression.AndAlso(GenerateGreaterThanEqual(begin), GenerateLessThanEqual(end));
           }
         }
         else
