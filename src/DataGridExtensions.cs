@@ -1088,7 +1088,7 @@ namespace Galbemex.UI.WPF
 
         public static object GetFooter(DependencyObject obj)
         {
-            return (object)obj.GetValue(FooterProperty);
+            return obj.GetValue(FooterProperty);
         }
 
         public static void SetFooter(DependencyObject obj, object value)
@@ -1283,9 +1283,9 @@ namespace Galbemex.UI.WPF
                 return;
             }
 
-            foreach (var filterCritrion in filterCriteria)
+            foreach (var filterCriterion in filterCriteria)
             {
-                var filterValues = filterCritrion.Value as IFilterValues;
+                var filterValues = filterCriterion.Value as IFilterValues;
                 if (filterValues != null && filterValues.AreDistinctValuesComputed)
                 {
                     filterValues.RefreshValues();

@@ -886,8 +886,7 @@ namespace Galbemex.UI.WPF
 
         private string GetUniqueFiltersName()
         {
-            string newName = LocalizedText.Get(TextId.NewFilter);
-            return newName;
+            return LocalizedText.Get(TextId.NewFilter);
         }
 
         private void SaveCurrentLayout()
@@ -935,8 +934,7 @@ namespace Galbemex.UI.WPF
 
         private string GetUniqueLayoutName()
         {
-            string newName = LocalizedText.Get(TextId.NewLayout);
-            return newName;
+            return LocalizedText.Get(TextId.NewLayout);
         }
 
         /// <summary>

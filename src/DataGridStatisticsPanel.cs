@@ -27,8 +27,7 @@ namespace Galbemex.UI.WPF
                 }
             }
 
-            var size = new Size(width, maxHeight);
-            return size;
+            return new Size(width, maxHeight);
         }
 
         protected override Size ArrangeOverride(Size finalSize)

@@ -61,9 +61,9 @@ namespace Galbemex.UI.WPF
 
             _dataGrid.SelectionChanged += HandleSelectionChanged;
 
-            var binding1 = new Binding("Items.Count");
-            binding1.Source = _dataGrid;
-            BindingOperations.SetBinding(this, ItemsCountProxyProperty, binding1);
+            var itemsCountBinding = new Binding("Items.Count");
+            itemsCountBinding.Source = _dataGrid;
+            BindingOperations.SetBinding(this, ItemsCountProxyProperty, itemsCountBinding);
 
             RefreshStatusInfo();
         }

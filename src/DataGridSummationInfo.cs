@@ -218,11 +218,11 @@ namespace Galbemex.UI.WPF
             // Virtualized collection may provide better type information
             if (dataSource is Galbemex.UI.Data.IVirtualizedCollection)
             {
-                Type orginalType = (dataSource as Galbemex.UI.Data.IVirtualizedCollection).ItemType;
+                Type virtualizedItemType = (dataSource as Galbemex.UI.Data.IVirtualizedCollection).ItemType;
                 // The virtualized collection's type replaces the detected type only when that type
                 // is plain object.
                 if (itemType == typeof(Object))
-                    itemType = orginalType;
+                    itemType = virtualizedItemType;
             }
 
             // Collect the item properties known to the collection.
@@ -240,8 +240,7 @@ namespace Galbemex.UI.WPF
                 // For example, (2, 3) visits display indices 2, 3 and 4.
                 for (int i = 0; i < cr.Item2; i++)
                 {
-                    int crIndex = cr.Item1;
-                    System.Windows.Controls.DataGridColumn column = dataGrid.ColumnFromDisplayIndex(i + crIndex);
+                    System.Windows.Controls.DataGridColumn column = dataGrid.ColumnFromDisplayIndex(i + cr.Item1);
 
                     // NOTE: do not use HintProperty, we must check All data, not just sample
                     string propertyName = DataGridColumnExtensions.GetAmountProperty(column);

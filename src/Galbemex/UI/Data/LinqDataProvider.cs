@@ -152,16 +152,16 @@ namespace Galbemex.UI.Data
         {
             // Slice is given the requested start index and item count to narrow the group's
             // queryable to that window; enumeration happens later, in AsyncGatherItems.
-            VirtualizedQueryableCollectionViewGroup vqcvg = group as VirtualizedQueryableCollectionViewGroup;
-            IQueryable queryable = vqcvg.Queryable.Slice(queryInfo.StartIndex, queryInfo.RequestedItemsCount);
+            VirtualizedQueryableCollectionViewGroup queryableGroup = group as VirtualizedQueryableCollectionViewGroup;
+            IQueryable queryable = queryableGroup.Queryable.Slice(queryInfo.StartIndex, queryInfo.RequestedItemsCount);
             // When the view is selecting all, the work runs synchronously on the calling thread
             // instead of the thread pool. The caller then blocks until the range is loaded or
             // aborted.
-            bool queueItAllUp = !vqcvg.CollectionView.IsSelectingAll;
+            bool queueOnThreadPool = !queryableGroup.CollectionView.IsSelectingAll;
             // The array order must match the indexes AsyncGatherItems reads: query info, sliced
             // queryable, group.
             object workItem = new object[] { queryInfo, queryable, group };
-            if (queueItAllUp)
+            if (queueOnThreadPool)
             {
                 // Fire and forget. When the query is ready, the callback will occur.
                 ThreadPool.QueueUserWorkItem(AsyncGatherItems, workItem);
@@ -200,10 +200,10 @@ namespace Galbemex.UI.Data
                 IQueryable queryable = (IQueryable)actionArgs[1];
                 // The group is used only for the connection check; the sliced queryable already
                 // carries the filter and range to read.
-                VirtualizedCollectionViewGroup vqcvg = (VirtualizedCollectionViewGroup)actionArgs[2];
+                VirtualizedCollectionViewGroup queriedGroup = (VirtualizedCollectionViewGroup)actionArgs[2];
                 // Check again to see if it's been aborted while waiting for the sync root (this function
                 // runs on a seperate thread since it must acquire a lock)
-                if (queryInfo.ShouldAbort || !vqcvg.IsConnected)
+                if (queryInfo.ShouldAbort || !queriedGroup.IsConnected)
                 {
                     return;
                 }
@@ -283,8 +283,8 @@ namespace Galbemex.UI.Data
             // loop never runs.
             if (sortDescriptions != null)
             {
-                string sortOrder = "OrderBy";
-                string sortOrder2 = "OrderByDescending";
+                string ascendingSortOrder = "OrderBy";
+                string descendingSortOrder = "OrderByDescending";
 
                 // Only the first description uses OrderBy or OrderByDescending. After it the names
                 // switch to the ThenBy variants, so later keys refine the ordering instead of
@@ -292,10 +292,10 @@ namespace Galbemex.UI.Data
                 // OrderBy(Name).ThenByDescending(Age).
                 foreach (SortDescription sortDescription in sortDescriptions)
                 {
-                    string sortCommand = sortDescription.Direction == ListSortDirection.Ascending ? sortOrder : sortOrder2;
+                    string sortCommand = sortDescription.Direction == ListSortDirection.Ascending ? ascendingSortOrder : descendingSortOrder;
                     query = GetOrderByExpression(query, sortDescription.PropertyName, sortCommand);
-                    sortOrder = "ThenBy";
-                    sortOrder2 = "ThenByDescending";
+                    ascendingSortOrder = "ThenBy";
+                    descendingSortOrder = "ThenByDescending";
                 }
             }
 

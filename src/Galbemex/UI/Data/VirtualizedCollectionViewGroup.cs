@@ -31,7 +31,7 @@ namespace Galbemex.UI.Data
 
         private VirtualizedCollectionViewBase _collectionView;
         private int _level;
-        private bool _isBotomLevel;
+        private bool _isBottomLevel;
         private int _virtualItemCount;
         /// <summary>
         /// Created lazily. For bottom-level groups it is the VirtualList placed inside the base
@@ -60,7 +60,7 @@ namespace Galbemex.UI.Data
             _startGlobalIndex = startGlobalIndex;
             _parent = parent;
             _level = level;
-            _isBotomLevel = isBottomLevel;
+            _isBottomLevel = isBottomLevel;
             _virtualItemCount = initialItemsCount;
             _linearCount = -1;
 
@@ -105,7 +105,7 @@ namespace Galbemex.UI.Data
                 // Only bottom-level groups keep their count in a VirtualList. If the list does not
                 // exist yet, it is created now and picks up the new count from _virtualItemCount,
                 // which was assigned first.
-                if (_isBotomLevel)
+                if (_isBottomLevel)
                 {
                     if (_protectedVirtualItems == null)
                     {
@@ -131,7 +131,7 @@ namespace Galbemex.UI.Data
 
                     if (_isExpanded)
                     {
-                        if (_isBotomLevel)
+                        if (_isBottomLevel)
                         {
                             localCount += VirtualItemCount;
                         }
@@ -195,7 +195,7 @@ namespace Galbemex.UI.Data
             }
         }
 
-        public override bool IsBottomLevel => _isBotomLevel;
+        public override bool IsBottomLevel => _isBottomLevel;
 
         internal bool IsConnected => GetIsConnected();
 
@@ -231,7 +231,7 @@ namespace Galbemex.UI.Data
                 return;
             }
 
-            if (_isBotomLevel)
+            if (_isBottomLevel)
             {
                 // The VirtualList replaces the storage of the base ProtectedItems, so that the
                 // base Items and ItemCount see the virtual entries.
@@ -514,7 +514,7 @@ namespace Galbemex.UI.Data
         {
             if (_protectedVirtualItems != null)
             {
-                if (_isBotomLevel)
+                if (_isBottomLevel)
                 {
                     int localIndex = _protectedVirtualItems.IndexOf(item);
                     if (localIndex > -1)
@@ -602,7 +602,7 @@ namespace Galbemex.UI.Data
         /// </summary>
         internal virtual int GetLinearIndexOf(object item, int startLinearIndex)
         {
-            if (_isBotomLevel)
+            if (_isBottomLevel)
             {
                 if (_protectedVirtualItems != null)
                 {

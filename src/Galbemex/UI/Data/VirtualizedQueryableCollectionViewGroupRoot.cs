@@ -42,7 +42,7 @@ namespace Galbemex.UI.Data
         private void AsyncQueryItemsCount()
         {
             //let's query the number of items of the data provider (filtered but not grouped)
-            var couneInfo = new AsyncQueryInfo(_parentCollectionView.Dispatcher,
+            var countInfo = new AsyncQueryInfo(_parentCollectionView.Dispatcher,
                                         (q) => _dataProvider.OnQueryCount(this, q),
                                         (q) => { q.Dispose(); },
                                         (q, countArray) => { SetCountValues(countArray); },
@@ -50,7 +50,7 @@ namespace Galbemex.UI.Data
                                         (q) => { q.Dispose(); },
                                         -1,
                                         -1);
-            couneInfo.QueueQuery(true);
+            countInfo.QueueQuery(true);
         }
 
         private void SetCountValues(object[] countArray)
@@ -79,7 +79,7 @@ namespace Galbemex.UI.Data
         #endregion
 
 
-        #region Overriden Properties and Methods
+        #region Overridden Properties and Methods
 
         protected override VirtualizedCollectionViewBase GetCollectionView()
         {
@@ -100,8 +100,7 @@ namespace Galbemex.UI.Data
 
         internal override int GetGlobalIndexOf(object item)
         {
-            int itemIndex = base.GetGlobalIndexOf(item);
-            return itemIndex;
+            return base.GetGlobalIndexOf(item);
         }
 
         #region Grouping & Filtering / Sorting

@@ -354,8 +354,7 @@ namespace Galbemex.UI.Data
             OnlyExistingItems = true;
             try
             {
-                var item = InternalItemAt(index);
-                return item;
+                return InternalItemAt(index);
             }
             finally
             {
