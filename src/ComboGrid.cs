@@ -610,9 +610,9 @@ namespace Galbemex.UI.WPF
 		private static void OnDataGridColumnsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
 			var comboGrid = (ComboGrid) d;
-			var columnCol = ((ColumnsCollection) e.NewValue).OfType<DataGridBoundColumn>()
+			var copiedColumns = ((ColumnsCollection) e.NewValue).OfType<DataGridBoundColumn>()
 				.Select(c => new ExtendedTextColumn {Binding = c.Binding, Header = c.Header});
-			var columns = columnCol.Cast<DataGridColumn>().ToList();
+			var columns = copiedColumns.Cast<DataGridColumn>().ToList();
 
 			comboGrid.SetColumns(columns);
 		}
@@ -1075,7 +1075,7 @@ namespace Galbemex.UI.WPF
 
 			if (_popupDataGrid == null)
 			{
-				_popupDataGrid = Template.FindName(partPopupDataGrid, this) as ExtendedDataGrid;
+				_popupDataGrid = Template.FindName(PopupDataGridTemplateName, this) as ExtendedDataGrid;
 				if (_popupDataGrid != null)
 				{
 					_popupDataGrid.SelectionMode = SelectionMode;
@@ -1101,7 +1101,7 @@ namespace Galbemex.UI.WPF
 
 			if (_editTextBox == null)
 			{
-				_editTextBox = Template.FindName(partTextBox, this) as TextBox;
+				_editTextBox = Template.FindName(EditTextBoxTemplateName, this) as TextBox;
 				if (_editTextBox != null)
 				{
 					_editTextBox.GotKeyboardFocus += EditorGotFocus;
@@ -1145,7 +1145,7 @@ namespace Galbemex.UI.WPF
 				UpdateText(SelectedItems);
 			}
 
-			var okButton = Template.FindName(partOKBtn, this) as Button;
+			var okButton = Template.FindName(OkButtonTemplateName, this) as Button;
 			if (okButton != null)
 			{
 				// The OK button commits like Enter: UpdateEnabled tells the close path to copy the
@@ -2370,13 +2370,13 @@ namespace Galbemex.UI.WPF
 							if (container != null)
 							{
 								var tag = item.DataContext;
-								var inter = tag as List<object>;
-								if (inter != null)
+								var rangeItems = tag as List<object>;
+								if (rangeItems != null)
 								{
 									// upon deleting range of tokens they are put in a list
 									// and then u need to add their content to container
 									// and then remove list from selected items
-									inter.ForEach(containers.Add);
+									rangeItems.ForEach(containers.Add);
 								}
 								else
 								{
@@ -2584,7 +2584,7 @@ namespace Galbemex.UI.WPF
 				((NewListCollectionView) CollectionView).FilterByText(searchText, _propertyGetters);
 				return;
 			}
-			_filterFunc = (Func<object, bool>) (object) _filterExpression.BuildFilterCondition(searchText, properties, stringFilterType);
+			_filterFunc = (Func<object, bool>) _filterExpression.BuildFilterCondition(searchText, properties, stringFilterType);
 
 			if (_filterFunc != null)
 			{
@@ -2612,12 +2612,12 @@ namespace Galbemex.UI.WPF
 				var filterWithFunc = IsDropDownOpen == false;
 				if (filterWithFunc)
 				{
-					return (Func<object, bool>) (object) _filterExpression.BuildMatch(searchText);
+					return (Func<object, bool>) _filterExpression.BuildMatch(searchText);
 				}
 				return null;
 			}
 
-			return (Func<object, bool>) (object) _filterExpression.BuildMatch(searchText);
+			return (Func<object, bool>) _filterExpression.BuildMatch(searchText);
 		}
 
 		/// <summary>
@@ -3706,9 +3706,9 @@ namespace Galbemex.UI.WPF
 		/// Reads a public property by name via reflection and returns it as a string. A missing
 		/// property or a null value reports failure, so GetPropValue tries the dynamic lookup next.
 		/// </summary>
-		private bool TryGetStaticPropertyValue(string propertyname, object item, out object value)
+		private bool TryGetStaticPropertyValue(string propertyName, object item, out object value)
 		{
-			var prop = item.GetType().GetProperty(propertyname);
+			var prop = item.GetType().GetProperty(propertyName);
 			if (prop != null && prop.GetValue(item, null) != null)
 			{
 				value = prop.GetValue(item, null).ToString();
@@ -3722,11 +3722,11 @@ namespace Galbemex.UI.WPF
 		/// Only DynamicObject instances get the runtime-binder lookup; for other types the value is
 		/// null, which string.Format prints as empty.
 		/// </summary>
-		private bool TryGetDynamicPropertyValue(string propertyname, object item, out object value)
+		private bool TryGetDynamicPropertyValue(string propertyName, object item, out object value)
 		{
 			if (item is DynamicObject)
 			{
-				return TryGetDynamicMember(propertyname, item, out value);
+				return TryGetDynamicMember(propertyName, item, out value);
 			}
 			value = null;
 			return false;
@@ -4029,9 +4029,9 @@ namespace Galbemex.UI.WPF
 		private const string StringFormat = "{0}";
 
 		private const string PopupTemplateName = "PART_Popup";
-		private const string partPopupDataGrid = "PART_PopupDataGrid";
-		private const string partTextBox = "PART_EditTextBox";
-		private const string partOKBtn = "PART_OKBtn";
+		private const string PopupDataGridTemplateName = "PART_PopupDataGrid";
+		private const string EditTextBoxTemplateName = "PART_EditTextBox";
+		private const string OkButtonTemplateName = "PART_OKBtn";
 
 		private ExtendedDataGrid _popupDataGrid;
 		private TextBox _editTextBox;
