@@ -220,8 +220,7 @@ namespace Galbemex.UI.WPF
 
         private DateTime? ParseText(string newText)
         {
-            var parsedDate = _dateParser.Parse(newText);
-            return parsedDate;
+            return _dateParser.Parse(newText);
         }
 
         private void SetDate(Nullable<DateTime> nullableDate)

@@ -193,10 +193,10 @@ namespace Galbemex.UI.WPF
                         using (generator.StartAt(generatorPosition, GeneratorDirection.Forward, true))
                         {
                             var isNewlyRealized = false;
-                            ButtonBase generatedAuthorizedButton = generator.GenerateNext(out isNewlyRealized) as ButtonBase;
+                            ButtonBase generatedButton = generator.GenerateNext(out isNewlyRealized) as ButtonBase;
                             // An empty ItemsSource generates no container, and then nothing is
                             // copied.
-                            if (generatedAuthorizedButton == null)
+                            if (generatedButton == null)
                             {
                                 return;
                             }
@@ -205,15 +205,15 @@ namespace Galbemex.UI.WPF
                                 // Only a newly realized container needs preparing, which applies
                                 // the item template and bindings. An existing one was prepared
                                 // already.
-                                generator.PrepareItemContainer(generatedAuthorizedButton);
+                                generator.PrepareItemContainer(generatedButton);
                             }
 
                             // These values are copied once rather than bound, so later changes to
                             // the first item don't reach the controller button.
-                            _menuController.Content = generatedAuthorizedButton.Content;
-                            _menuController.Command = generatedAuthorizedButton.Command;
-                            _menuController.CommandParameter = generatedAuthorizedButton.CommandParameter;
-                            _menuController.CommandTarget = generatedAuthorizedButton.CommandTarget;
+                            _menuController.Content = generatedButton.Content;
+                            _menuController.Command = generatedButton.Command;
+                            _menuController.CommandParameter = generatedButton.CommandParameter;
+                            _menuController.CommandTarget = generatedButton.CommandTarget;
                         }
                     }
                     else if (Items.Count > 0)

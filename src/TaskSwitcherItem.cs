@@ -24,7 +24,7 @@ namespace Galbemex.UI.WPF
         {
             get
             {
-                return (object)GetValue(TaskViewProperty);
+                return GetValue(TaskViewProperty);
             }
             set
             {

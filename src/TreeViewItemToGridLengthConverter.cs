@@ -15,11 +15,11 @@ namespace Galbemex.UI.WPF
                 return Binding.DoNothing;
             }
 
-            double parameterNubmer = System.Convert.ToDouble(parameter);
-            if(parameterNubmer.CompareTo(0) == 0)
-                parameterNubmer = 19;
+            double parameterNumber = System.Convert.ToDouble(parameter);
+            if(parameterNumber.CompareTo(0) == 0)
+                parameterNumber = 19;
 
-            return new GridLength(tvi.GetSubLevel() * parameterNubmer);
+            return new GridLength(tvi.GetSubLevel() * parameterNumber);
             
         }
 

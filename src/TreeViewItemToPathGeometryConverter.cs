@@ -101,14 +101,14 @@ namespace Galbemex.UI.WPF
             return GetPathFigures(parentLevel * 19 + 9, parentLevel * 19 + 10, 0, 24, false);
         }
 
-        private List<PathFigure> CalculateVerticalFigureForOnlySiblingWithoutSubItems(int curlevel)
+        private List<PathFigure> CalculateVerticalFigureForOnlySiblingWithoutSubItems(int curLevel)
         {
-            return GetPathFigures(curlevel * 19 + 9, curlevel * 19 + 10, curlevel == 0 ? 12 : 0, 14, false);
+            return GetPathFigures(curLevel * 19 + 9, curLevel * 19 + 10, curLevel == 0 ? 12 : 0, 14, false);
         }
 
-        private List<PathFigure> CalculateVerticalFigureForFirstSiblingWithoutSubItems(int curlevel)
+        private List<PathFigure> CalculateVerticalFigureForFirstSiblingWithoutSubItems(int curLevel)
         {
-            return GetPathFigures(curlevel * 19 + 9, curlevel * 19 + 10, curlevel == 0 ? 12 : 0, 24, false);
+            return GetPathFigures(curLevel * 19 + 9, curLevel * 19 + 10, curLevel == 0 ? 12 : 0, 24, false);
         }
 
         private List<PathFigure> CalculateVerticalFigureForLastSiblingWithoutSubItems(int curLevel)

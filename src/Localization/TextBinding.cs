@@ -133,9 +133,7 @@ namespace Galbemex.UI.WPF.Localization
         public static Binding CreateText(string textId, string domainName = null)
         {
             var textWrapper = new TextWrapper(textId, domainName);
-            var binding = new Binding("TextValue") { Source = textWrapper, Mode = BindingMode.OneWay };
-
-            return binding;
+            return new Binding("TextValue") { Source = textWrapper, Mode = BindingMode.OneWay };
         }
     }
 }

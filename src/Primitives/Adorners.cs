@@ -184,9 +184,9 @@ namespace Galbemex.UI.WPF.Primitives
           // The layer, the adorner's visual parent, is read before cleanup, and DoCleanup runs
           // before removal. The stored reference is then cleared, so the next visible template
           // creates a new adorner.
-          AdornerLayer dorned = System.Windows.Media.VisualTreeHelper.GetParent(adorner) as AdornerLayer;
+          AdornerLayer adornerLayer = System.Windows.Media.VisualTreeHelper.GetParent(adorner) as AdornerLayer;
           adorner.DoCleanup();
-          dorned.Remove(adorner);
+          adornerLayer.Remove(adorner);
           SetInternalAdorner(adorned, null);
         }
       }

@@ -25,11 +25,11 @@ namespace Galbemex.UI.WPF.Primitives
 
         static void OnSearchTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            SearchTextBox searchTextBoxNew = (SearchTextBox)d;
-            if (!searchTextBoxNew.UpdatingSearchText)
+            SearchTextBox searchTextBox = (SearchTextBox)d;
+            if (!searchTextBox.UpdatingSearchText)
             {
                 string newValue = (string)e.NewValue;
-                searchTextBoxNew.Text = newValue;
+                searchTextBox.Text = newValue;
             }
         }
 
@@ -38,7 +38,7 @@ namespace Galbemex.UI.WPF.Primitives
 
         static void SearchDelayChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            ((d as SearchTextBox)).SetSearchDelay((int)e.NewValue);
+            (d as SearchTextBox).SetSearchDelay((int)e.NewValue);
         }
 
         private void SetSearchDelay(int delay)

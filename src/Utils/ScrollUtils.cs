@@ -25,7 +25,7 @@ namespace Galbemex.UI.WPF.Utils
     {
         public static DependencyProperty SynchronizeScrollProperty =
             DependencyProperty.RegisterAttached("SynchronizeScroll", typeof(bool), typeof(ScrollUtils),
-                new PropertyMetadata(false, OnSyncronizeScrollChanged));
+                new PropertyMetadata(false, OnSynchronizeScrollChanged));
 
         public static DependencyProperty NewSyncScrollProperty =
             DependencyProperty.RegisterAttached("NewSyncScroll", typeof(ScrollViewer), typeof(ScrollUtils),
@@ -48,14 +48,14 @@ namespace Galbemex.UI.WPF.Utils
         /// </summary>
         private static void OnNewSyncScrollChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var dependOther = d as ScrollViewer;
+            var target = d as ScrollViewer;
             var sv = e.NewValue as ScrollViewer;
-            if (dependOther != null && sv != null)
+            if (target != null && sv != null)
             {
                 sv.ScrollChanged += (sender, args) =>
                 {
-                    dependOther.ScrollToHorizontalOffset(args.HorizontalOffset);
-                    dependOther.ScrollToVerticalOffset(args.VerticalOffset);
+                    target.ScrollToHorizontalOffset(args.HorizontalOffset);
+                    target.ScrollToVerticalOffset(args.VerticalOffset);
                 };
             }
         }
@@ -65,7 +65,7 @@ namespace Galbemex.UI.WPF.Utils
         /// </summary>
         /// <param name="d"></param>
         /// <param name="e"></param>
-        private static void OnSyncronizeScrollChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnSynchronizeScrollChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             // d is a columnheader, or some other type of FrameworkElement.
             // Binds the X property of the TranslateTransform of d to the HorizontalOffset of the DataGrid scrollviewer host.
@@ -83,7 +83,7 @@ namespace Galbemex.UI.WPF.Utils
                 if (!(bool)e.NewValue)
                     return;
 
-                var transformWidthMultiBindingCoverter = new TranslateTransform();
+                var translateTransform = new TranslateTransform();
 
                 // Offset, viewport width and extent width are all bound so that the converter
                 // reruns whenever any of them changes; the converter is built with the viewer and
@@ -98,11 +98,11 @@ namespace Galbemex.UI.WPF.Utils
                 multiBinding.Bindings.Add(hostExtentWidthBinding);
                 multiBinding.Converter = new ScrollTransformConverter(hostScrollViewer, element);
 
-                BindingOperations.SetBinding(transformWidthMultiBindingCoverter, TranslateTransform.XProperty, multiBinding);
+                BindingOperations.SetBinding(translateTransform, TranslateTransform.XProperty, multiBinding);
 
                 // The new transform replaces any RenderTransform the element already had,
                 // including one set in markup.
-                element.RenderTransform = transformWidthMultiBindingCoverter;
+                element.RenderTransform = translateTransform;
 
                 // The null-conditional call makes this a no-op when the element holds no binding
                 // expression for that property.
@@ -171,7 +171,7 @@ namespace Galbemex.UI.WPF.Utils
                         // truncates to 0: with ScrollableHeight 0.6 the int cast gives 0, the test
                         // passes, and content that fits still leaves Down enabled.
                         converter = (v, t, p, c) => scrollViewer.VerticalOffset < scrollViewer.ScrollableHeight ||
-                                                    Math.Abs((int)(scrollViewer.ScrollableHeight - 0)) < double.Epsilon;
+                                                    Math.Abs((int)scrollViewer.ScrollableHeight) < double.Epsilon;
                         break;
                     case ScrollDirection.Left:
                         converter = (v, t, p, c) => scrollViewer.HorizontalOffset > 0;
@@ -179,7 +179,7 @@ namespace Galbemex.UI.WPF.Utils
                     case ScrollDirection.Right:
                         // Right applies the same rule on the horizontal axis.
                         converter = (v, t, p, c) => scrollViewer.HorizontalOffset < scrollViewer.ScrollableWidth ||
-                                                    Math.Abs((int)(scrollViewer.ScrollableWidth - 0)) < double.Epsilon;
+                                                    Math.Abs((int)scrollViewer.ScrollableWidth) < double.Epsilon;
                         break;
                 }
 

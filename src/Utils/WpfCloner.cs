@@ -22,8 +22,7 @@ namespace Galbemex.UI.WPF.Utils
             StringReader stringReader = new StringReader(xaml);
             XmlReader xmlReader = XmlReader.Create(stringReader);
             // The cast throws InvalidCastException if the loaded root is not a T.
-            T t = (T)XamlReader.Load(xmlReader);
-            return t;
+            return (T)XamlReader.Load(xmlReader);
         }
     }
 }
