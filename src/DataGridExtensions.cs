@@ -540,14 +540,14 @@ namespace Galbemex.UI.WPF
 
         private static void OnUseIntegratedFilterChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            bool useIntegrateFilter = (bool)e.NewValue;
+            bool useIntegratedFilter = (bool)e.NewValue;
             DataGrid dataGrid = d as DataGrid;
             if (dataGrid == null)
             {
                 return;
             }
 
-            if (!useIntegrateFilter)
+            if (!useIntegratedFilter)
             {
                 SetIntegratedFilter(dataGrid, null);
             }

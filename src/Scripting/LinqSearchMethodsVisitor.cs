@@ -119,8 +119,7 @@ namespace Galbemex.UI.WPF.Scripting
       // node.Object must be a string instance, because the single-string overload is looked up on
       // string.
       MethodInfo method = typeof(string).GetMethod(methodName, new[] { typeof(string) });
-      MethodCallExpression newNode = Expression.Call(node.Object, method, node.Arguments[0]);
-      return newNode;
+      return Expression.Call(node.Object, method, node.Arguments[0]);
     }
 
     private bool IsCallToMethod(Expression node, string methodName)

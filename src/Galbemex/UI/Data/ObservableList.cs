@@ -216,8 +216,8 @@ namespace Galbemex.UI.Data
                 e = ExpressionParser.GenerateStaticMethodCall("Compare", left, right);
             else if (typeof(IComparable).IsAssignableFrom(left.Type))
             {
-                var tocompare = typeof(IComparable).GetMethod("CompareTo");
-                e = Expression.Call(left, tocompare, Expression.Convert(right, typeof(object)));
+                var compareTo = typeof(IComparable).GetMethod("CompareTo");
+                e = Expression.Call(left, compareTo, Expression.Convert(right, typeof(object)));
             }
             else if (ExpressionParser.IsNullableType(left.Type))
                 e = Expression.Call(typeof(Nullable), "Compare", new Type[] { ExpressionParser.GetNonNullableType(left.Type) }, left, right);
