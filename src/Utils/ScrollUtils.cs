@@ -49,10 +49,10 @@ namespace Galbemex.UI.WPF.Utils
         private static void OnNewSyncScrollChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var target = d as ScrollViewer;
-            var sv = e.NewValue as ScrollViewer;
-            if (target != null && sv != null)
+            var source = e.NewValue as ScrollViewer;
+            if (target != null && source != null)
             {
-                sv.ScrollChanged += (sender, args) =>
+                source.ScrollChanged += (sender, args) =>
                 {
                     target.ScrollToHorizontalOffset(args.HorizontalOffset);
                     target.ScrollToVerticalOffset(args.VerticalOffset);
